@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace MobileTechnician
+{
+    public static class ResourceLoader
+    {
+        internal static string[] Names { get; set; }
+        internal static Assembly Assembly { get; set; }
+        /// <summary>
+        /// Resolves an embedded resource by a case-insensitive suffix of its manifest name and
+        /// returns null if none matches. The first match wins when several names share the suffix.
+        /// </summary>
+        public static Stream GetObject(string resourceName)
+        {
+            // The assembly and its resource names are read once and cached for later calls.
+            if (Assembly == null)
+            {
+                Assembly = typeof(ResourceLoader).GetTypeInfo().Assembly;
+                Names = Assembly.GetManifestResourceNames();
+            }
+            try
+            {
+                var tem = Names.First(x => x.EndsWith(resourceName, StringComparison.OrdinalIgnoreCase));
+                return Assembly.GetManifestResourceStream(tem);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+
+    }
+}
