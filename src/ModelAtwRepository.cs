@@ -239,7 +239,7 @@ namespace MobileTechnician
             try
             {
                 // Empty lines, including the one left by a trailing line break, are skipped below.
-                string[] csvLines = saveddata.Split(Globals.ReturnChar);
+                string[] csvLines = saveddata.Split(Globals.ReturnChar, System.StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {
                     if (!string.IsNullOrEmpty(csvLine))

@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Amazon;
-using Amazon.CognitoIdentity;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.DynamoDBv2;

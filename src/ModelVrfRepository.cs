@@ -158,7 +158,7 @@ namespace MobileTechnician
             try {
                 // Each non-empty line needs five tab-separated fields with an int in the fourth; a
                 // short line or a bad number stops the import part way through.
-                string[] csvLines = saveddata.Split(Globals.ReturnChar);
+                string[] csvLines = saveddata.Split(Globals.ReturnChar, System.StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {
                     if (!string.IsNullOrEmpty(csvLine))

@@ -172,7 +172,7 @@ namespace MobileTechnician
             {
                 // Empty lines are skipped; each remaining line needs at least two tab-separated
                 // fields or the import stops at that line.
-                string[] csvLines = saveddata.Split(Globals.ReturnChar);
+                string[] csvLines = saveddata.Split(Globals.ReturnChar, System.StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {
                     if (!string.IsNullOrEmpty(csvLine))

@@ -111,12 +111,12 @@ namespace MobileTechnician
             // Values are integer enum casts, never user text, so they are concatenated rather than
             // passed as parameters.
             sql += " where RefrigerantType = " + ((int)refrigerantType).ToString();
-            sql += " and TemperatureUnit = " + ((int)Globals.UnitTemperature.TemperatureUnit_C).ToString();
+            sql += " and TemperatureUnit = " + ((int)Globals.UnitTemperature.C).ToString();
 
             sql += " union all ";
             sql += " select 'TempF' as Type, min(Temperature) as MinValue, max(Temperature) as MaxValue from PtChart";
             sql += " where RefrigerantType = " + ((int)refrigerantType).ToString();
-            sql += " and TemperatureUnit = " + ((int)Globals.UnitTemperature.TemperatureUnit_F).ToString();
+            sql += " and TemperatureUnit = " + ((int)Globals.UnitTemperature.F).ToString();
 
             sql += " union all ";
             sql += " select 'PresL' as Type, min(LiquidPressure) as MinValue, max(LiquidPressure) as MaxValue from PtChart";

@@ -199,7 +199,7 @@ namespace MobileTechnician
             {
                 // Each non-empty line needs four tab-separated fields with an int in the third; a
                 // bad line stops the import with earlier rows kept.
-                string[] csvLines = saveddata.Split(Globals.ReturnChar);
+                string[] csvLines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {
                     if (!string.IsNullOrEmpty(csvLine))

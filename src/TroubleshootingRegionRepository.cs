@@ -211,7 +211,7 @@ namespace MobileTechnician
             {
                 // Each non-empty line needs four tab-separated fields with an int SortNo; a
                 // repeated SortNo fails on insert and stops the import.
-                string[] csvLines = saveddata.Split(Globals.ReturnChar);
+                string[] csvLines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {
                     if (!string.IsNullOrEmpty(csvLine))

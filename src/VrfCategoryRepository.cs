@@ -193,7 +193,7 @@ namespace MobileTechnician
             {
                 // The first and third fields must parse as int; a bad value stops the import part
                 // way through.
-                string[] csvLines = saveddata.Split(Globals.ReturnChar);
+                string[] csvLines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {
                     if (!string.IsNullOrEmpty(csvLine))

@@ -208,7 +208,7 @@ namespace MobileTechnician
                 {
                     // Only 2.4 GHz results with both a colour and a line style assigned are drawn,
                     // and -1 marks an entry that has no style yet.
-                    if (result.FrequencyBand == WifiFreqBand.FreqBand24 &&
+                    if (result.FrequencyBand == WifiFreqBand.GHz24 &&
                         result.PointColorNumber != -1 && result.PointLineNumber != -1)
                     {
                         // The channel number indexes the stripe lines with an offset of 2,

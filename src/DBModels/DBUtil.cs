@@ -66,8 +66,7 @@ namespace MobileTechnician.DBModels
                     {
                         conn = new SQLiteConnection(
                           _commonDbPath,
-                          true,
-                          null);
+                          true);
                         break;
                     }
                     catch (SQLiteException sqle)
@@ -121,8 +120,7 @@ namespace MobileTechnician.DBModels
                     {
                         conn = new SQLiteConnection(
                             _regionDbPath,
-                            true,
-                            null);
+                            true);
                         break;
                     }
                     catch (SQLiteException sqle)
@@ -166,7 +164,7 @@ namespace MobileTechnician.DBModels
                 IFile dbNewFile = await FileSystem.Current.LocalStorage.CreateFileAsync("iTech.db3", CreationCollisionOption.ReplaceExisting).ConfigureAwait(false);
 
                 //source Assets内のデータベースをバイトストリーム
-                using (Stream inStream = MobileTechnician.Properties.Resources.MtDb)
+                using (Stream inStream = MobileTechnician.Resources.MtDb)
                 {
                     int loopMax = 50;
                     // Each retry reopens the output, but the input stream is not rewound, so a
@@ -248,7 +246,7 @@ namespace MobileTechnician.DBModels
                 }
 
                 //source Assets内のデータベースをバイトストリーム
-                using (Stream inStream = MobileTechnician.Properties.Resources.MtDbRegion)
+                using (Stream inStream = MobileTechnician.Resources.MtDbRegion)
                 {
                     int loopMax = 50;
                     for (int i = 0; i <= loopMax; i++)
