@@ -153,7 +153,7 @@ namespace MobileTechnician
 
                 // Waiting for the response stops after 5 seconds, but the body copy below has no
                 // time limit.
-                WebResponse webRes = await ((HttpWebRequest)HttpWebRequest.Create(@"https://" + resourceName)).GetResponseAsync().Timeout(TimeSpan.FromSeconds(5));
+                WebResponse webRes = await ((HttpWebRequest)HttpWebRequest.Create(Globals.ContentBaseUrl + resourceName)).GetResponseAsync().Timeout(TimeSpan.FromSeconds(5));
 
                 IFolder localfolder = downloadRootFolder;
                 if (!string.IsNullOrEmpty(localFolderPath))

@@ -433,6 +433,10 @@ namespace MobileTechnician
 			}
 		}
 
+		// The host sets these from MT_CONTENT_BASE_URL and MT_S3_SERVICE_URL (null: the AWS endpoints).
+		public static string ContentBaseUrl = "https://";
+		public static string S3ServiceUrl = null;
+
 		private static AmazonS3Client _s3Client = null;
 		public const string AwsTestBucketName = "mt-test-server-bucket-v220";
 		public const string AwsProductionBucketName = "mtech-product-server-v220";
@@ -451,10 +455,12 @@ namespace MobileTechnician
 						AmazonS3Config config = new AmazonS3Config()
 						{
 							RegionEndpoint = RegionEndpoint.USWest2,
-							UseAccelerateEndpoint = true,
+							UseAccelerateEndpoint = S3ServiceUrl == null,
+							ForcePathStyle = S3ServiceUrl != null,
 							Timeout = System.TimeSpan.FromSeconds(60),
 							MaxErrorRetry = 3,
 						};
+						if (S3ServiceUrl != null) config.ServiceURL = S3ServiceUrl;
 						_s3Client = new AmazonS3Client("<TEST_ACCESS_KEY_ID>", "<TEST_SECRET_ACCESS_KEY>", config);
 
 					}
@@ -463,10 +469,12 @@ namespace MobileTechnician
 						AmazonS3Config config = new AmazonS3Config()
 						{
 							RegionEndpoint = RegionEndpoint.USEast1,
-							UseAccelerateEndpoint = true,
+							UseAccelerateEndpoint = S3ServiceUrl == null,
+							ForcePathStyle = S3ServiceUrl != null,
 							Timeout = System.TimeSpan.FromSeconds(60),
 							MaxErrorRetry = 3,
 						};
+						if (S3ServiceUrl != null) config.ServiceURL = S3ServiceUrl;
 						_s3Client = new AmazonS3Client("<PRODUCTION_ACCESS_KEY_ID>", "<PRODUCTION_SECRET_ACCESS_KEY>", config);
 					}
 				}
