@@ -3,7 +3,6 @@ using System;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using MobileTechnician.Model;
 using MobileTechnician.Resx;
 
 namespace MobileTechnician
