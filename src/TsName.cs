@@ -63,6 +63,30 @@ namespace MobileTechnician
     }
 
     /// <summary>
+    /// TS名称データを取得する
+    /// </summary>
+    /// <param name="tsid">TSID</param>
+    /// <param name="tsNos">TS No.の一覧</param>
+    /// <returns>取得結果</returns>
+    public async Task<List<TsNameItem>> GetItems(string tsid, int[] tsNos)
+    {
+      try
+      {
+        using (var db = await Globals.DBConn.ConnectionRegion())
+        {
+          string sqlCommand = "select * from TsName where TSID = ? and TSNumber in (" + string.Join(",", tsNos.Select(n => "?")) + ")";
+          List<object> paramList = new List<object>() { tsid };
+          paramList.AddRange(tsNos.Cast<object>());
+          return db.Query<TsNameItem>(sqlCommand, paramList.ToArray());
+        }
+      }
+      catch (Exception e1)
+      {
+        throw e1;
+      }
+    }
+
+    /// <summary>
     /// TSデータを保存する
     /// </summary>
     /// <param name="item">登録データ</param>
