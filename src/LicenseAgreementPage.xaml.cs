@@ -11,6 +11,7 @@ using MobileTechnician.EffectHelpers;
 
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 
 namespace MobileTechnician
 {
@@ -45,53 +46,53 @@ namespace MobileTechnician
 			switch (Globals.UseLanguageCode)
 			{
 				case "de":
-					license = Resources.LicenseAgreementDe;
-					privacy = Resources.PrivacyPolicyDe;
+					license = MobileTechnician.Resources.LicenseAgreementDe;
+					privacy = MobileTechnician.Resources.PrivacyPolicyDe;
 					break;
 				case "el":
-					license = Resources.LicenseAgreementEl;
-					privacy = Resources.PrivacyPolicyEl;
+					license = MobileTechnician.Resources.LicenseAgreementEl;
+					privacy = MobileTechnician.Resources.PrivacyPolicyEl;
 					break;
 				case "es":
-					license = Resources.LicenseAgreementEs;
-					privacy = Resources.PrivacyPolicyEs;
+					license = MobileTechnician.Resources.LicenseAgreementEs;
+					privacy = MobileTechnician.Resources.PrivacyPolicyEs;
 					break;
 				case "fr":
-					license = Resources.LicenseAgreementFr;
-					privacy = Resources.PrivacyPolicyFr;
+					license = MobileTechnician.Resources.LicenseAgreementFr;
+					privacy = MobileTechnician.Resources.PrivacyPolicyFr;
 					break;
 				case "it":
-					license = Resources.LicenseAgreementIt;
-					privacy = Resources.PrivacyPolicyIt;
+					license = MobileTechnician.Resources.LicenseAgreementIt;
+					privacy = MobileTechnician.Resources.PrivacyPolicyIt;
 					break;
                 case "pl":
-                    license = Resources.LicenseAgreementPl;
-                    privacy = Resources.PrivacyPolicyPl;
+                    license = MobileTechnician.Resources.LicenseAgreementPl;
+                    privacy = MobileTechnician.Resources.PrivacyPolicyPl;
                     break;
                 case "pt":
-					license = Resources.LicenseAgreementPt;
-					privacy = Resources.PrivacyPolicyPt;
+					license = MobileTechnician.Resources.LicenseAgreementPt;
+					privacy = MobileTechnician.Resources.PrivacyPolicyPt;
 					break;
 				case "ru":
-					license = Resources.LicenseAgreementRu;
-					privacy = Resources.PrivacyPolicyRu;
+					license = MobileTechnician.Resources.LicenseAgreementRu;
+					privacy = MobileTechnician.Resources.PrivacyPolicyRu;
 					break;
 				case "tr":
-					license = Resources.LicenseAgreementTr;
-					privacy = Resources.PrivacyPolicyTr;
+					license = MobileTechnician.Resources.LicenseAgreementTr;
+					privacy = MobileTechnician.Resources.PrivacyPolicyTr;
 					break;
 				case "zh-Hans":
-					license = Resources.LicenseAgreementZhHans;
-					privacy = Resources.PrivacyPolicyZhHans;
+					license = MobileTechnician.Resources.LicenseAgreementZhHans;
+					privacy = MobileTechnician.Resources.PrivacyPolicyZhHans;
 					break;
 				case "zh-Hant":
-					license = Resources.LicenseAgreementZhHant;
-					privacy = Resources.PrivacyPolicyZhHant;
+					license = MobileTechnician.Resources.LicenseAgreementZhHant;
+					privacy = MobileTechnician.Resources.PrivacyPolicyZhHant;
 					break;
 				// Any language code not listed above gets the English texts.
 				default:
-					license = Resources.LicenseAgreementEn;
-					privacy = Resources.PrivacyPolicyEn;
+					license = MobileTechnician.Resources.LicenseAgreementEn;
+					privacy = MobileTechnician.Resources.PrivacyPolicyEn;
 					break;
 			}
 
