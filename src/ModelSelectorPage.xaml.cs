@@ -579,7 +579,7 @@ namespace MobileTechnician
                             Globals.TSEntry.ErrorName = "---";
                         
                             Globals.TSEntry.LogWriteNecessary = true;
-                            await Globals.UsedLog.TroubleshootErrorCodeWriteAsync();
+                            await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
 
                             await Navigation.PushModalAsync(new NavigationPage(new TroubleshootPdfViewPage()) {BarBackgroundColor = Color.Black, BarTextColor = Color.White});
                         }
@@ -622,7 +622,7 @@ namespace MobileTechnician
                     Globals.TSEntry.ErrorName = "---";
                         
                     Globals.TSEntry.LogWriteNecessary = true;
-                    await Globals.UsedLog.TroubleshootErrorCodeWriteAsync();
+                    await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
 
                     await Navigation.PushModalAsync(new NavigationPage(new TroubleshootPdfViewPage()) {BarBackgroundColor = Color.Black, BarTextColor = Color.White});
                 }

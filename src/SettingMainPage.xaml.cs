@@ -12,6 +12,8 @@ using System.Windows.Input;
 using PCLStorage;
 using PCLStorage.Exceptions;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
+using FileAccess = PCLStorage.FileAccess;
 
 
 namespace MobileTechnician
@@ -361,7 +363,7 @@ namespace MobileTechnician
                         string message = AppResources.Failed_Initial_Data_Update + Globals.ReturnChar[0] +
                                          AppResources.Initial_Data_Update_Again + Globals.ReturnChar[0] + 
                                          AppResources.If_Not_Use_Pdf + Globals.ReturnChar[0] +
-                                         Globals.AppException.DisplayMessage();
+                                         Globals.AppException.DisplayMessage(false);
                         await DisplayAlert("", message, AppResources.OK);
                         return;
                     }
@@ -459,7 +461,7 @@ namespace MobileTechnician
         private void SetExternalStorageDisplay()
         {
             var status = IExStrage.HasExternalStarage();
-            if(status == Globals.ExternalStorageStatus.NotPossible)
+            if(status == Globals.ExternalStorageStatus.OnlyInternal)
             {
                 lblUseExternalStrage.IsVisible = false;
                 scUseExternalStrage.IsVisible = false;

@@ -503,7 +503,7 @@ namespace MobileTechnician
             }
 
             // データのWiFi時の自動更新チェック
-            if (Globals.AutoDataCheck == Globals.AutoDataCheckMode.WifiOnly)
+            if (Globals.AutoDataCheck == Globals.AutoDataCheckMode.WiFiOnly)
             {
                 //WiFiでない
                 if (!Wifi)

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace MobileTechnician
 {
-	[XamlFilePath("Pages\\Troubleshoot\\TroubleshootPdfViewPage.xaml")]
 	public partial class TroubleshootPdfViewPage : ContentPage
 	{
 		#region Constructors
@@ -216,7 +215,7 @@ namespace MobileTechnician
 				var tsidFolder = await productFolder.CreateFolderAsync (Globals.TSEntry.TSID, CreationCollisionOption.OpenIfExists);
 				var pdfFileExist = await tsidFolder.CheckExistsAsync (pdfFileName);
 
-				if (pdfFileExist == ExistenceCheckResult.FileDoesNotExist) {
+				if (pdfFileExist == ExistenceCheckResult.NotFound) {
 					var item = new RegionDbCheckItem () {
 						TableName = "ModelCheck",
 						UpdateDate = Globals.DateTimeToSQLiteText (new DateTime (1900, 1, 1, 0, 0, 0))
@@ -273,13 +272,13 @@ namespace MobileTechnician
 				}
 				var tsidFolder = await productFolder.CreateFolderAsync (vrfs [0].PrefixName, CreationCollisionOption.OpenIfExists);
 				var areaPdfFileExist = await tsidFolder.CheckExistsAsync (areaPdfFileName);
-				if (areaPdfFileExist != ExistenceCheckResult.FileDoesNotExist) {
+				if (areaPdfFileExist != ExistenceCheckResult.NotFound) {
 					Globals.TSEntry.PDF = Path.Combine (tsidFolder.Path, areaPdfFileName);
 					return string.Empty;
 				}
 				var pdfFileExist = await tsidFolder.CheckExistsAsync (pdfFileName);
 
-				if (pdfFileExist == ExistenceCheckResult.FileDoesNotExist) {
+				if (pdfFileExist == ExistenceCheckResult.NotFound) {
 					var item = new RegionDbCheckItem () {
 						TableName = "ModelCheck",
 						UpdateDate = Globals.DateTimeToSQLiteText (new DateTime (1900, 1, 1, 0, 0, 0))

@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace MobileTechnician
 {
-	[XamlFilePath("Pages\\Troubleshoot\\TroubleshootRacPacMainPage.xaml")]
 	public partial class TroubleshootRacPacMainPage : ContentPage
 	{
 		#region Constructors
@@ -146,7 +145,7 @@ namespace MobileTechnician
                 Globals.TSEntry.ErrorLED = "---";
                 Globals.TSEntry.ErrorName = "---";
                 Globals.TSEntry.LogWriteNecessary = true;
-                await Globals.UsedLog.TroubleshootErrorCodeWriteAsync();
+                await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
                 await Navigation.PushModalAsync(new NavigationPage(new TroubleshootPdfViewPage())
                 {
                     BarBackgroundColor = Color.Black,

@@ -141,7 +141,7 @@ namespace MobileTechnician
 		{
 			base.OnDisappearing();
 
-			await Globals.UsedLog.TroubleshootErrorCodeWriteAsync();
+			await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
 		}
 
 		// Get the title from the DB
@@ -345,7 +345,7 @@ namespace MobileTechnician
 		/// </summary>
 		private void SetControlText()
 		{
-			if (Globals.TSEntry.ProductType == Globals.ProductType.RAC)
+			if (Globals.TSEntry.ProductType == Globals.ProductType.RACPAC)
 			{
 				// Indoor machine model and control panel
 				this.lblType1.Text = AppResources.IndoorUnit + ":";
@@ -402,7 +402,7 @@ namespace MobileTechnician
 					this.Title = AppResources.LedFlashCount;
 					switch (Globals.TSEntry.ProductType)
 					{
-						case Globals.ProductType.RAC:
+						case Globals.ProductType.RACPAC:
 							// Chinese uses translated captions. Other languages show the English
 							// panel words exactly as printed on the unit.
 							if (Globals.UseLanguageCode == "zh-Hans" || Globals.UseLanguageCode == "zh-Hant")
@@ -898,7 +898,7 @@ namespace MobileTechnician
 					pickerCount = 3;
 					this.useErrorCode = false;
 
-					if (Globals.TSEntry.ProductType == Globals.ProductType.RAC)
+					if (Globals.TSEntry.ProductType == Globals.ProductType.RACPAC)
 					{
 						imageArray = new[] { "led3_g_op.png", "led3_o_timer.png", "led3_g_eco.png" };
 						titles = new[] { AppResources.Operation, AppResources.Timer, AppResources.Economy };
