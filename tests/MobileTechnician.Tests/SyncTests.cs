@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Amazon.S3.Model;
+using PCLStorage;
+using Xamarin.Forms;
+using Xunit;
+
+namespace MobileTechnician.Tests
+{
+    /// <summary>The download and upload paths against the server stand-in (issue 3), and a TSV import (issue 2).</summary>
+    public class SyncTests
+    {
+        static void StartBlank()
+        {
+            TestApp.Wipe();
+            TestApp.StartAt(() => new ContentPage());
+        }
+
+        [Fact]
+        public async Task ATsvImportFillsItsTableInTheBundledDatabase()
+        {
+            StartBlank();
+            var repository = new GlobalUrlRepository();
+
+            await repository.InsertFromTsv("Distributor\thttps://a.example/\r\nDistributor\thttps://b.example/\r\nOther\tx\r\n");
+
+            using (var conn = await Globals.DBConn.ConnectionCommon())
+            {
+                Assert.Equal(2, conn.ExecuteScalar<int>("select count(*) from GlobalUrl"));
+                Assert.Equal("https://b.example/", conn.ExecuteScalar<string>("select Url from GlobalUrl where UrlName = ?", "Distributor"));
+            }
+        }
+
+        [Fact]
+        public async Task DbCheckFindsANewerTableAndTheUpdateLoadsIt()
+        {
+            StartBlank();
+            var root = FileSystem.Current.LocalStorage;
+            var download = await AwsUtility.GetS3DownloadFolder(root, true);
+            var folder = "Common/" + await AwsUtility.GetS3FolderName(download, "Common");
+            Assert.True(await AwsUtility.S3Download(folder, DbCheckRepository.FileName, download, string.Empty));
+            var repository = new DbCheckRepository();
+
+            Assert.True(await repository.CheckLocalDateAsync(download, 1));
+            var serverDate = Globals.TableDataUpdateCommonNecessary["Information"];
+            Assert.True(await repository.TableUpdateAsync(folder, root));
+
+            using (var conn = await Globals.DBConn.ConnectionCommon())
+            {
+                Assert.True(conn.ExecuteScalar<int>("select count(*) from Information") > 0);
+                Assert.Equal(Globals.DateTimeToSQLiteText(serverDate),
+                    conn.ExecuteScalar<string>("select UpdateDate from DBCheck where TableName = ?", "Information"));
+            }
+        }
+
+        [Fact]
+        public async Task UploadPutsAnEarlierDaysLogIntoTheBucketAndDeletesIt()
+        {
+            StartBlank();
+            Globals.UserID = "upload-test-user";
+            await Globals.UsedLog.MakeUploadFolders();
+            var day = DateTime.Now.AddDays(-1).ToString("yyyyMMdd");
+            var file = Path.Combine(TestApp.Data, Globals.UploadFolderName, Globals.LogFunctionFolderName, day + ".csv");
+            File.WriteAllText(file, "3,0,1");
+
+            await Globals.UsedLog.UploadAsync(Globals.LogFunctionFolderName);
+
+            Assert.False(File.Exists(file));
+            var bucket = Globals.UseTestServer ? "mt-upload-log-test" : "mtech-upload-log";
+            using (var response = await Globals.S3Client.GetObjectAsync(bucket, "Function/" + day + "/upload-test-user.csv"))
+            using (var reader = new StreamReader(response.ResponseStream))
+                Assert.Equal("3,0,1", reader.ReadToEnd());
+        }
+    }
+}
