@@ -479,14 +479,10 @@ namespace PhoneHost
             var main = Application.Current?.MainPage;
             if (main == null)
                 return null;
+            // As Android's platform: the top modal page (else the main page) gets the key; a page's own default pops it.
             var modals = main.Navigation.ModalStack;
-            if (modals.Count > 0)
-            {
-                if (!modals[modals.Count - 1].SendBackButtonPressed())
-                    main.Navigation.PopModalAsync();
-                return null;
-            }
-            return main.SendBackButtonPressed() ? null : "[back] not handled: the app would go to the background";
+            var top = modals.Count > 0 ? modals[modals.Count - 1] : main;
+            return top.SendBackButtonPressed() ? null : "[back] not handled: the app would go to the background";
         }
 
         // null: dismissed with the back key.
