@@ -147,8 +147,8 @@ namespace MobileTechnician
         }
 
         /// <summary>
-        /// Each line needs Edition, Name and SortOrder; double.Parse uses the current culture, so a
-        /// "." decimal separator can fail or misparse under a culture that uses ",".
+        /// Each line needs Edition, Name and SortOrder; Edition is read with a "." decimal separator
+        /// whatever the current culture.
         /// </summary>
         public async Task InsertFromTsv(string saveddata)
         {
@@ -165,7 +165,7 @@ namespace MobileTechnician
 
                     IEC60335_2_40_Item temp = new IEC60335_2_40_Item
                     {
-                        Edition = double.Parse(d[0]),
+                        Edition = double.Parse(d[0], System.Globalization.CultureInfo.InvariantCulture),
                         Name = d[1],
                         SortOrder = int.Parse(d[2])
                     };
