@@ -496,16 +496,16 @@ namespace MobileTechnician
         /// 描画色(影側)
         /// </summary>
         static private Color[] PointingAlphaColors = {
-            Color.FromRgba(255,0,0,0.3),
-            Color.FromRgba(255,0,255,0.3),
-            Color.FromRgba(0,255,255,0.3),
-            Color.FromRgba(255,255,0,0.3),
-            Color.FromRgba(0,255,0,0.3),
-            Color.FromRgba(211,211,211,0.3),
-            Color.FromRgba(255,165,0,0.3),
-            Color.FromRgba(0,250,154,0.3),
-            Color.FromRgba(0,0,0,0.3),
-            Color.FromRgba(128,0,128,0.3)
+            Color.FromRgba(255,0,0,77),
+            Color.FromRgba(255,0,255,77),
+            Color.FromRgba(0,255,255,77),
+            Color.FromRgba(255,255,0,77),
+            Color.FromRgba(0,255,0,77),
+            Color.FromRgba(211,211,211,77),
+            Color.FromRgba(255,165,0,77),
+            Color.FromRgba(0,250,154,77),
+            Color.FromRgba(0,0,0,77),
+            Color.FromRgba(128,0,128,77)
         };
 
         /// <summary>
