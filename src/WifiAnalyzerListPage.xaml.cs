@@ -138,10 +138,9 @@ namespace MobileTechnician
 						sdSsidData = sdChSsidData[values.Channel];
 					}
 					// Bar width is 100 plus the dBm value, so -60 dBm gives 40 on the 100-wide
-					// gray bar. Levels at or below -100 give no visible bar. Add throws on a
-					// duplicate SSID within one channel. That exception aborts the refresh before
-					// Clear, so the previous list stays on screen.
-					sdSsidData.Add(values.SSID, new ListData { SSID = values.SSID, Level = values.Level + " dBM", LevelBox = 100 + values.Level });
+					// gray bar. Levels at or below -100 give no visible bar. Rows are keyed by SSID
+					// and BSSID, so access points sharing an SSID on one channel each get a row.
+					sdSsidData.Add(values.SSID + " " + values.BSSID, new ListData { SSID = values.SSID, Level = values.Level + " dBM", LevelBox = 100 + values.Level });
 					sdChSsidData[values.Channel] = sdSsidData;
 				}
 
