@@ -417,10 +417,13 @@ namespace PhoneHost
                     var cell = list.IsGroupingEnabled ? templated.GetGroup(item.Group)[item.Row] : templated[item.Row];
                     list.NotifyRowTapped(item.Group, item.Row, cell);
                     return null;
+                case CustomButtonTouch touch:
+                    // Its renderer reports touch down and up and consumes the touch, so no click follows.
+                    touch.OnTouchDown();
+                    touch.OnTouchUp();
+                    return null;
                 case Button button:
-                    (button as CustomButtonTouch)?.OnTouchDown();
                     button.SendPressed();
-                    (button as CustomButtonTouch)?.OnTouchUp();
                     button.SendReleased();
                     button.SendClicked();
                     return null;
