@@ -272,6 +272,9 @@ namespace PhoneHost
                 case Switch toggle:
                     Add(sb, e, name, "switch", toggle.IsToggled ? "on" : "off");
                     return;
+                case CheckBox check:
+                    Add(sb, e, name, "check", check.IsChecked ? "on" : "off");
+                    return;
                 case Slider slider:
                     Add(sb, e, name, "slider", slider.Value + " (" + slider.Minimum + ".." + slider.Maximum + ")");
                     return;
@@ -390,9 +393,12 @@ namespace PhoneHost
                 case "type": return TypeText(item.Element, arg);
                 case "pick": return Pick(item.Element, arg);
                 case "toggle":
-                    if (!(item.Element is Switch toggle))
+                    if (item.Element is CheckBox check)
+                        check.IsChecked = !check.IsChecked;
+                    else if (item.Element is Switch toggle)
+                        toggle.IsToggled = !toggle.IsToggled;
+                    else
                         return "(not a switch)";
-                    toggle.IsToggled = !toggle.IsToggled;
                     return null;
                 case "slide":
                     if (!(item.Element is Slider slider) || !double.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value))
