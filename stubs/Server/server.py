@@ -3,6 +3,7 @@
 # log-upload S3 buckets (mtech-upload-log, mt-upload-log-test): one moto S3 server on 127.0.0.1.
 # The CDN buckets get the tree in content/<bucket>/ at start, public-read; a folder named X.zip
 # is uploaded zipped under its name. Usage: python3 server.py [PORT] (or MT_SERVER_PORT; 5000).
+# python3 server.py PORT --load TREE puts a tree laid out as content/ (e.g. content-v2) over the running server.
 import io
 import os
 import sys
@@ -29,8 +30,8 @@ def zipped(folder):
     return buf.getvalue()
 
 
-def load(s3, bucket):
-    top = os.path.join(CONTENT, bucket)
+def load(s3, bucket, tree=CONTENT):
+    top = os.path.join(tree, bucket)
     for root, dirs, files in os.walk(top):
         objects = [(d, zipped(os.path.join(root, d))) for d in dirs if d.endswith(".zip")]
         dirs[:] = [d for d in dirs if not d.endswith(".zip")]
@@ -42,13 +43,23 @@ def load(s3, bucket):
             s3.put_object(Bucket=bucket, Key=key, Body=body, ACL="public-read")
 
 
+def client(port):
+    return boto3.client("s3", endpoint_url=f"http://127.0.0.1:{port}", region_name="us-east-1",
+                        aws_access_key_id="stub", aws_secret_access_key="stub",
+                        config=Config(s3={"addressing_style": "path"}))
+
+
 def main():
     port = int(sys.argv[1] if len(sys.argv) > 1 else os.environ.get("MT_SERVER_PORT", "5000"))
+    if sys.argv[2:3] == ["--load"]:
+        tree = os.path.join(os.path.dirname(CONTENT), sys.argv[3])
+        for bucket in CDN_BUCKETS:
+            if os.path.isdir(os.path.join(tree, bucket)):
+                load(client(port), bucket, tree)
+        return
     server = ThreadedMotoServer(ip_address="127.0.0.1", port=port)
     server.start()
-    s3 = boto3.client("s3", endpoint_url=f"http://127.0.0.1:{port}", region_name="us-east-1",
-                      aws_access_key_id="stub", aws_secret_access_key="stub",
-                      config=Config(s3={"addressing_style": "path"}))
+    s3 = client(port)
     for bucket in CDN_BUCKETS + LOG_BUCKETS:
         s3.create_bucket(Bucket=bucket)
     for bucket in CDN_BUCKETS:
