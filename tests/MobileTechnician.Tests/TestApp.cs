@@ -41,6 +41,8 @@ namespace MobileTechnician.Tests
             foreach (var name in new[] { "_commonDbPath", "_regionDbPath" })
                 typeof(MobileTechnician.DBModels.DBUtil).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Globals.AppException.Ex = null;
+            Globals.InitialDataUpdate = Globals.InitialDataDownloadStatus.Unconfirmed;
+            typeof(Globals.UsedLog).GetField("_functionUserLog", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             if (Directory.Exists(Data))
                 Directory.Delete(Data, true);
             Platform.Init(Data);
