@@ -41,6 +41,8 @@ namespace MobileTechnician.Tests
             foreach (var name in new[] { "_commonDbPath", "_regionDbPath" })
                 typeof(MobileTechnician.DBModels.DBUtil).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Globals.AppException.Ex = null;
+            Globals.InitialDataUpdate = Globals.InitialDataDownloadStatus.Unconfirmed;
+            typeof(Globals.UsedLog).GetField("_functionUserLog", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             if (Directory.Exists(Data))
                 Directory.Delete(Data, true);
             Platform.Init(Data);
@@ -57,6 +59,18 @@ namespace MobileTechnician.Tests
 
         /// <summary>A plain application showing one page, with the bundled databases copied (for the jobs behind the licence).</summary>
         public static string StartAt(Func<Xamarin.Forms.Page> page) => Host.Start(page);
+
+        /// <summary>
+        /// A test's own start behind the licence check (the check itself stays in force): it sets what the licence's
+        /// Done would set and closes the licence page over the tabs.
+        /// </summary>
+        public static string BehindLicence(string region)
+        {
+            Globals.Authenticated = true;
+            Globals.RegionID = region;
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync());
+            return Host.Screen();
+        }
 
         public static string Do(params string[] commands)
         {
