@@ -266,6 +266,9 @@ namespace PhoneHost
                 case Entry entry:
                     Add(sb, e, name, "entry", "\"" + entry.Text + "\"" + (string.IsNullOrEmpty(entry.Placeholder) ? "" : " (" + entry.Placeholder + ")"));
                     return;
+                case SearchBar search:
+                    Add(sb, e, name, "search", "\"" + search.Text + "\"" + (string.IsNullOrEmpty(search.Placeholder) ? "" : " (" + search.Placeholder + ")"));
+                    return;
                 case Picker picker:
                     Add(sb, e, name, "picker", string.Join(" | ", picker.Items.Select((s, i) => i == picker.SelectedIndex ? "*" + i + " " + s + "*" : i + " " + s)));
                     return;
@@ -441,8 +444,14 @@ namespace PhoneHost
 
         static string TypeText(Element element, string text)
         {
+            if (element is SearchBar search)
+            {
+                ((IElementController)search).SetValueFromRenderer(SearchBar.TextProperty, text);
+                ((ISearchBarController)search).OnSearchButtonPressed();
+                return null;
+            }
             if (!(element is Entry entry))
-                return "(not an entry)";
+                return "(not an entry or a search bar)";
             var controller = (IElementController)entry;
             controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
             controller.SetValueFromRenderer(Entry.TextProperty, text);
