@@ -235,7 +235,7 @@ namespace MobileTechnician
 		}
 
 		/// <summary>
-		/// Like CheckPdfFile, except the folder is the VRF record's PrefixName and the
+		/// Like CheckPdfFile, except the file names start with the VRF record's PrefixName and the
 		/// area-specific PDF comes before the general one.
 		/// </summary>
 		public async Task<string> CheckVrfPdfFile (string pdfFileName, string areaPdfFileName)
@@ -270,7 +270,7 @@ namespace MobileTechnician
 				if (vrfs.Count () != 1) {
 					return AppResources.Not_Found_PDF + Globals.ReturnChar [0] + AppResources.Download_Again;
 				}
-				var tsidFolder = await productFolder.CreateFolderAsync (vrfs [0].PrefixName, CreationCollisionOption.OpenIfExists);
+				var tsidFolder = await productFolder.CreateFolderAsync (vrfs [0].TSID, CreationCollisionOption.OpenIfExists);
 				var areaPdfFileExist = await tsidFolder.CheckExistsAsync (areaPdfFileName);
 				if (areaPdfFileExist != ExistenceCheckResult.NotFound) {
 					Globals.TSEntry.PDF = Path.Combine (tsidFolder.Path, areaPdfFileName);
