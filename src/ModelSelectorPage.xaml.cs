@@ -577,6 +577,8 @@ namespace MobileTechnician
                             Globals.TSEntry.ErrorCode = "---";
                             Globals.TSEntry.ErrorLED = "---";
                             Globals.TSEntry.ErrorName = "---";
+                            // The log names VRF rows by VrfID: the old series here, not the last VRF series seen.
+                            Globals.TSEntry.VrfID = Globals.TSEntry.InnerModel;
                         
                             Globals.TSEntry.LogWriteNecessary = true;
                             await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
@@ -620,6 +622,7 @@ namespace MobileTechnician
                     Globals.TSEntry.ErrorCode = "---";
                     Globals.TSEntry.ErrorLED = "---";
                     Globals.TSEntry.ErrorName = "---";
+                    Globals.TSEntry.VrfID = Globals.TSEntry.InnerModel;
                         
                     Globals.TSEntry.LogWriteNecessary = true;
                     await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
