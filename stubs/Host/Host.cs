@@ -128,7 +128,7 @@ namespace PhoneHost
 
             // MainPage sends these.
             SubscribeTo<SortedDictionary<string, string>>("image_dialog",
-                m => Log("[ad] image=" + m["image"] + (File.Exists(m["image"]) ? "" : " (missing)") + " link=" + m["uri"]));
+                m => Log("[ad] image=" + m["image"] + (!Path.IsPathRooted(m["image"]) || File.Exists(m["image"]) ? "" : " (missing)") + " link=" + m["uri"]));
             SubscribeTo<SortedDictionary<string, string>>("spinner_progress_dialog", m =>
             {
                 spinner = m["visible"] == "1" ? OneLine(m["msg"]) : null;
@@ -265,6 +265,9 @@ namespace PhoneHost
                     return;
                 case Entry entry:
                     Add(sb, e, name, "entry", "\"" + entry.Text + "\"" + (string.IsNullOrEmpty(entry.Placeholder) ? "" : " (" + entry.Placeholder + ")"));
+                    return;
+                case SearchBar search:
+                    Add(sb, e, name, "search", "\"" + search.Text + "\"" + (string.IsNullOrEmpty(search.Placeholder) ? "" : " (" + search.Placeholder + ")"));
                     return;
                 case Picker picker:
                     Add(sb, e, name, "picker", string.Join(" | ", picker.Items.Select((s, i) => i == picker.SelectedIndex ? "*" + i + " " + s + "*" : i + " " + s)));
@@ -441,12 +444,12 @@ namespace PhoneHost
 
         static string TypeText(Element element, string text)
         {
-            if (!(element is Entry entry))
+            if (!(element is InputView entry))
                 return "(not an entry)";
             var controller = (IElementController)entry;
             controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
-            controller.SetValueFromRenderer(Entry.TextProperty, text);
-            entry.SendCompleted();
+            controller.SetValueFromRenderer(InputView.TextProperty, text);
+            (entry as Entry)?.SendCompleted();
             controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
             return null;
         }
