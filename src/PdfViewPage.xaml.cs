@@ -139,7 +139,7 @@ namespace MobileTechnician
 
                 return AppResources.Not_Found_PDF + Globals.ReturnChar[0] + AppResources.Download_Again;
             }
-            else if (DbCheckRepository.DbCheckList.ContainsKey(masterTableName))
+            else if (RegionDbCheckRepository.DbCheckList.ContainsKey(masterTableName))
             {
                 var dbItem = new RegionDbCheckItem()
                 {

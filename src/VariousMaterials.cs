@@ -80,7 +80,7 @@ namespace MobileTechnician
       {
         using (var db = await Globals.DBConn.ConnectionCommon())
         {
-          var list = db.Table<VariousMaterialsItem>().Where(m => m.LanguageCode == languageCode).ToList();
+          var list = db.Table<VariousMaterialsItem>().Where(m => m.LanguageCode == languageCode).OrderBy(m => m.SortOrder).ToList();
           return list;
         }
       }

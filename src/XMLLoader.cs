@@ -67,12 +67,13 @@ namespace MobileTechnician
             {
                 // Exits before any network check or download when no server URL is given.
                 if (String.IsNullOrEmpty(ServerURL)) { return XMLLoaderReturnValue.UrlNull; }
+                // The content base URL setting stands in for "https://", as in AwsUtility.S3Download.
+                if (ServerURL.StartsWith("https://")) { ServerURL = Globals.ContentBaseUrl + ServerURL.Substring("https://".Length); }
 
                 Boolean ret;
-                // The out value and the return value are both checked; the download is skipped
-                // only when both are false.
-                Boolean IsNetwork = DependencyService.Get<IGeoLocator>().AvailableGps(out ret);
-                if(!IsNetwork && !ret) { return XMLLoaderReturnValue.NetworkOff; }
+                // The download is skipped when the phone is offline.
+                Boolean IsNetwork = DependencyService.Get<IGetNetworkInfo>().IsOnline(out ret);
+                if(!IsNetwork) { return XMLLoaderReturnValue.NetworkOff; }
 
                 XmlReaderSettings readerSettings = new XmlReaderSettings();
                 // DTDs are ignored so a DOCTYPE in the downloaded file does not stop the parse.
