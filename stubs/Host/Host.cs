@@ -128,7 +128,7 @@ namespace PhoneHost
 
             // MainPage sends these.
             SubscribeTo<SortedDictionary<string, string>>("image_dialog",
-                m => Log("[ad] image=" + m["image"] + (File.Exists(m["image"]) ? "" : " (missing)") + " link=" + m["uri"]));
+                m => Log("[ad] image=" + m["image"] + (!Path.IsPathRooted(m["image"]) || File.Exists(m["image"]) ? "" : " (missing)") + " link=" + m["uri"]));
             SubscribeTo<SortedDictionary<string, string>>("spinner_progress_dialog", m =>
             {
                 spinner = m["visible"] == "1" ? OneLine(m["msg"]) : null;
@@ -459,12 +459,12 @@ namespace PhoneHost
                 ((ISearchBarController)search).OnSearchButtonPressed();
                 return null;
             }
-            if (!(element is Entry entry))
+            if (!(element is InputView entry))
                 return "(not an entry or a search bar)";
             var controller = (IElementController)entry;
             controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
-            controller.SetValueFromRenderer(Entry.TextProperty, text);
-            entry.SendCompleted();
+            controller.SetValueFromRenderer(InputView.TextProperty, text);
+            (entry as Entry)?.SendCompleted();
             controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
             return null;
         }
