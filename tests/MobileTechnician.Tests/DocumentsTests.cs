@@ -61,7 +61,7 @@ namespace MobileTechnician.Tests
         public void InformationMergesBothTablesByDateAndClearsTheUnreadBadge()
         {
             var screen = Start();
-            Assert.Contains("5 Information (4)", screen);
+            Assert.Contains("5 Information (5)", screen);
 
             // Android and English (or ALL) rows only, newest first.
             screen = TestApp.Do("tab 5");
@@ -69,6 +69,7 @@ namespace MobileTechnician.Tests
             {
                 "4/5/2024 New documents for Europe | Installation manuals of the RW series were added to the Documents tab.",
                 "4/1/2024 Welcome | The troubleshooting data for Europe and Japan is available.\\nUpdate the data from the Troubleshoot tab.",
+                "4/1/2024 Europe data | The troubleshooting data for Europe is ready.",
                 "3/20/2024 Server maintenance | The content server is unavailable on 2024/03/23 from 01:00 to 03:00 UTC.",
                 "3/15/2024 Android update | Version 2.2 of the app is available.",
                 "2/1/2024 Service hotline | +00 000 0000 000 (Mon-Fri 8:00-18:00)",

@@ -7,8 +7,7 @@ using Xunit;
 namespace MobileTechnician.Tests
 {
     /// <summary>
-    /// The tabs behind the licence check, from a new phone whose user closed the licence page with the back key (the
-    /// page lets it): the test itself marks the phone authenticated for EU with the minors confirmation given, counts the
+    /// The tabs behind the licence check, from a new phone whose licence page the test closes: the test itself marks the phone authenticated for EU with the minors confirmation given, counts the
     /// initial data (issue 7's) as downloaded, and loads the tables with the update button. Dispose puts back what the
     /// jobs change.
     /// </summary>
@@ -17,7 +16,7 @@ namespace MobileTechnician.Tests
         protected static string Start()
         {
             TestApp.StartApp();
-            TestApp.Do("back");
+            TestApp.CloseLicence();
             Globals.Authenticated = true;
             Globals.RegionID = "EU";
             Globals.InitialDataUpdate = Globals.InitialDataDownloadStatus.Downloaded;
@@ -80,7 +79,8 @@ namespace MobileTechnician.Tests
             TestApp.Do("tab 4", "pick scTemp 1", "pick scPressure 3", "tab 1");
 
             PhoneHost.Host.Start(() => new App());
-            var screen = TestApp.Do("back", "tab 4");
+            TestApp.CloseLicence();
+            var screen = TestApp.Do("tab 4");
             Assert.Contains("scTemp: 0 °C | *1 °F*", screen);
             Assert.Contains("scPressure: 0 MPa | 1 kPa | 2 bar | *3 psi*", screen);
         }

@@ -61,13 +61,11 @@ namespace MobileTechnician.Tests
         public static string StartAt(Func<Xamarin.Forms.Page> page) => Host.Start(page);
 
         /// <summary>
-        /// A test's own start behind the licence check (the check itself stays in force): it sets what the licence's
-        /// Done would set and closes the licence page over the tabs.
+        /// A test's own step behind the licence check (the check itself stays in force): the licence page over the
+        /// tabs is closed by the test, which sets what the licence's Done would set itself.
         /// </summary>
-        public static string BehindLicence(string region)
+        public static string CloseLicence()
         {
-            Globals.Authenticated = true;
-            Globals.RegionID = region;
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync());
             return Host.Screen();
         }

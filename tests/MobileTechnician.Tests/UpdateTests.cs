@@ -33,8 +33,10 @@ namespace MobileTechnician.Tests
             TestApp.StartApp();
             TestApp.Do("tap btnAgree", "tap btnRegister", "type entryName Ken Sato", "type entryMail ken@example.com",
                 "type entryMailAgain ken@example.com", "toggle chkMinors", "tap btnRegister", "answer OK");
+            Globals.Authenticated = true;
+            Globals.RegionID = region;
             Globals.UserID = User;
-            return TestApp.BehindLicence(region);
+            return TestApp.CloseLicence();
         }
 
         static string FirstDownload(string region)
