@@ -277,7 +277,7 @@ namespace MobileTechnician
                 return false;
             }
         }
-        public async Task<bool> TableUpdateAsync(IFolder appRootFolder, MainPage masterPage, TroubleshootMainPage tmPage)
+        public async Task<bool> TableUpdateAsync(IFolder appRootFolder, MainPage masterPage)
         {
             try
             {
@@ -320,16 +320,16 @@ namespace MobileTechnician
                 {
                     //(PROGRESSBAR DIALOGでアニメーションを表示)
                     double percent = i / count * 100;
-                    masterPage?.ShowSpinnerProgressDialog(true, Resx.AppResources.Downloading + Globals.ReturnChar[0] + string.Format("{0}%", (int)percent));
+                    masterPage.ShowSpinnerProgressDialog(true, Resx.AppResources.Downloading + Globals.ReturnChar[0] + string.Format("{0}%", (int)percent));
 
                     string[] strArr = kvp.Key.Split('@');
                     Globals.ProductType productType = (Globals.ProductType)int.Parse(strArr[0]);
                     string TSID = strArr[1];
                     
                     // モデルデータをダウンロード
-                    if (await tmPage.DownloadModelData(appRootFolder, productType, TSID) == false)
+                    if (await masterPage.tmPage.DownloadModelData(appRootFolder, productType, TSID) == false)
                     {
-                        masterPage?.ShowSpinnerProgressDialog(false, "");
+                        masterPage.ShowSpinnerProgressDialog(false, "");
                         return false;
                     }
 
@@ -337,7 +337,7 @@ namespace MobileTechnician
                     i = i + 1;
                 }
                 //(PROGRESSBAR DIALOGでアニメーションを表示)
-                masterPage?.ShowSpinnerProgressDialog(true, Resx.AppResources.Now_Updating);
+                masterPage.ShowSpinnerProgressDialog(true, Resx.AppResources.Now_Updating);
 
                 // Per-model rows are removed first so the reload below does not collide with the
                 // old copies.

@@ -1317,7 +1317,7 @@ namespace MobileTechnician
                         return false;
                     }
 
-                    if (await modelCheck.TableUpdateAsync(appRootFolder, masterPage, this) == false)
+                    if (await modelCheck.TableUpdateAsync(appRootFolder, masterPage) == false)
                     {
                         if (masterPage != null)
                         {

@@ -33,19 +33,21 @@ namespace MobileTechnician.Tests
             (Globals.Authenticated, Globals.RegionID, Globals.UseLanguageCode, Globals.LastAppViewDate, Globals.InitialDataUpdate, Globals.MailAddress, Globals.TelNo);
         string screen;
 
-        /// <summary>Starts at the tab's page as a licensed, registered user of region EU whose initial data is in.</summary>
+        /// <summary>
+        /// Starts the app and, behind the licence check, as a licensed, registered user of region EU whose initial data
+        /// is in, shows tab 1.
+        /// </summary>
         public TroubleshootTests(Downloaded data)
         {
+            Host.Start(() => new App());
             Globals.Authenticated = true;
             Globals.RegionID = "EU";
             Globals.UseLanguageCode = "en";
             Globals.LastAppViewDate = DateTime.Now.Date;
             Globals.InitialDataUpdate = Globals.InitialDataDownloadStatus.Downloaded;
-            screen = Host.Start(() =>
-            {
-                Application.Current.Properties[Globals.Prop_UserMinorsConfirmation] = true;
-                return new TroubleshootMainPage();
-            });
+            Application.Current.Properties[Globals.Prop_UserMinorsConfirmation] = true;
+            TestApp.CloseLicence();
+            screen = Host.Execute("tab 1");
         }
 
         public void Dispose()
