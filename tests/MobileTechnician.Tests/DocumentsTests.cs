@@ -6,11 +6,7 @@ namespace MobileTechnician.Tests
     /// <summary>Tab 3 (product documents), the various materials of tab 2 and tab 5 (information) (issue 9).</summary>
     public class DocumentsTests : TabTests
     {
-        static int Unread(string db, string table)
-        {
-            using (var conn = new SQLite.SQLiteConnection(Path.Combine(TestApp.Data, db)))
-                return conn.ExecuteScalar<int>("select count(*) from " + table + " where UpdateFlag <> 0");
-        }
+        static int Unread(string db, string table) => TestApp.Scalar<int>(db, "select count(*) from " + table + " where UpdateFlag <> 0");
 
         [Fact]
         public void ProductDocumentsGoFromProductAndModelToThePdf()

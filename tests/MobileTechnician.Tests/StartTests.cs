@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Xamarin.Forms;
 using Xunit;
@@ -9,11 +8,7 @@ namespace MobileTechnician.Tests
     /// <summary>The start: App, MainPage, the licence page and the start-error page (issue 6).</summary>
     public class StartTests
     {
-        static int Count(string db, string table)
-        {
-            using (var conn = new SQLite.SQLiteConnection(Path.Combine(TestApp.Data, db)))
-                return conn.ExecuteScalar<int>("select count(*) from " + table);
-        }
+        static int Count(string db, string table) => TestApp.Scalar<int>(db, "select count(*) from " + table);
 
         [Fact]
         public void FirstStartShowsTheLicenceOverTheTabsWithTheBundledDatabasesCopied()

@@ -14,7 +14,7 @@ namespace MobileTechnician.Tests
         static void StartBlank()
         {
             TestApp.Wipe();
-            TestApp.StartAt(() => new ContentPage());
+            PhoneHost.Host.Start(() => new ContentPage());
         }
 
         [Fact]

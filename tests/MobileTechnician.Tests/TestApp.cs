@@ -57,8 +57,12 @@ namespace MobileTechnician.Tests
             return Host.Start(() => new App());
         }
 
-        /// <summary>A plain application showing one page, with the bundled databases copied (for the jobs behind the licence).</summary>
-        public static string StartAt(Func<Xamarin.Forms.Page> page) => Host.Start(page);
+        /// <summary>One value read from a database file of the data folder.</summary>
+        public static T Scalar<T>(string db, string sql, params object[] args)
+        {
+            using (var conn = new SQLite.SQLiteConnection(Path.Combine(Data, db)))
+                return conn.ExecuteScalar<T>(sql, args);
+        }
 
         /// <summary>
         /// A test's own step behind the licence check (the check itself stays in force): the licence page over the

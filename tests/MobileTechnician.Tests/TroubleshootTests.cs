@@ -216,8 +216,7 @@ namespace MobileTechnician.Tests
             Do("tap btnDone");
             Assert.Contains("ALERT \"\": The PDF was not found.\\nDownload again", Tap("Outdoor fan motor"));
             Do("answer OK");
-            using (var conn = new SQLite.SQLiteConnection(Path.Combine(TestApp.Data, "iTechRegion.db3")))
-                Assert.Equal("1900/01/01 00:00:00", conn.ExecuteScalar<string>("select UpdateDate from RegionDBCheck where TableName = ?", "ModelCheck"));
+            Assert.Equal("1900/01/01 00:00:00", TestApp.Scalar<string>("iTechRegion.db3", "select UpdateDate from RegionDBCheck where TableName = ?", "ModelCheck"));
         }
     }
 }

@@ -45,15 +45,9 @@ namespace MobileTechnician.Tests
             return TestApp.Do("answer OK");
         }
 
-        static T Scalar<T>(string db, string sql, params object[] args)
-        {
-            using (var conn = new SQLite.SQLiteConnection(Path.Combine(TestApp.Data, db)))
-                return conn.ExecuteScalar<T>(sql, args);
-        }
+        static string RegionDate(string table) => TestApp.Scalar<string>("iTechRegion.db3", "select UpdateDate from RegionDBCheck where TableName = ?", table);
 
-        static string RegionDate(string table) => Scalar<string>("iTechRegion.db3", "select UpdateDate from RegionDBCheck where TableName = ?", table);
-
-        static string CommonDate(string table) => Scalar<string>("iTech.db3", "select UpdateDate from DBCheck where TableName = ?", table);
+        static string CommonDate(string table) => TestApp.Scalar<string>("iTech.db3", "select UpdateDate from DBCheck where TableName = ?", table);
 
         // Puts a content tree (laid out as stubs/Server/content) over the server stand-in.
         static void Load(string tree)
@@ -75,8 +69,8 @@ namespace MobileTechnician.Tests
             Assert.Matches("5 " + R.Information + @" \(\d+\)", screen);
             Assert.True(File.Exists(Path.Combine(TestApp.Data, "ModelData", "RACPAC", "EUR01", "EUR01.pdf")));
             Assert.True(File.Exists(Path.Combine(TestApp.Data, "ModelData", "VRF", "EUJ", "EUJ_01.pdf")));
-            Assert.Equal(0, Scalar<int>("iTechRegion.db3", "select count(*) from InitialData where UnzipDate is null"));
-            Assert.Equal("V1", Scalar<string>("iTechRegion.db3", "select VrfID from VrfOutdoor where OutdoorModelName = 'EUV-112A'"));
+            Assert.Equal(0, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from InitialData where UnzipDate is null"));
+            Assert.Equal("V1", TestApp.Scalar<string>("iTechRegion.db3", "select VrfID from VrfOutdoor where OutdoorModelName = 'EUV-112A'"));
             Assert.Contains("AdUrl\t" + RegionDate("AdUrl"), TestApp.Content("EU/v1/RegionDBCheck.tsv"));
             Assert.Contains("Information\t" + CommonDate("Information"), TestApp.Content("Common/v1/DBCheck.tsv"));
             Assert.Equal(false, Application.Current.Properties[Globals.Prop_LatestDataUpdateFailed]);
@@ -126,8 +120,8 @@ namespace MobileTechnician.Tests
             Assert.Contains("*4 " + R.Setting + "*", screen);
             Assert.Equal("JP", Globals.RegionID);
             Assert.Equal("JP", Application.Current.Properties[Globals.Prop_RegionID]);
-            Assert.Equal(0, Scalar<int>("iTechRegion.db3", "select count(*) from VrfOutdoor where OutdoorModelName = 'EUV-112A'"));
-            Assert.Equal("V2", Scalar<string>("iTechRegion.db3", "select VrfID from VrfOutdoor where OutdoorModelName = 'JPV-280B'"));
+            Assert.Equal(0, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from VrfOutdoor where OutdoorModelName = 'EUV-112A'"));
+            Assert.Equal("V2", TestApp.Scalar<string>("iTechRegion.db3", "select VrfID from VrfOutdoor where OutdoorModelName = 'JPV-280B'"));
             Assert.Contains("AdUrl\t" + RegionDate("AdUrl"), TestApp.Content("JP/v1/RegionDBCheck.tsv"));
             Assert.False(Directory.Exists(Path.Combine(TestApp.Data, "ModelData", "RACPAC")));
             Assert.True(File.Exists(Path.Combine(TestApp.Data, "ModelData", "WirelessLan", "JPW01", "JPW01.pdf")));
@@ -210,8 +204,8 @@ namespace MobileTechnician.Tests
             Assert.Contains("[AEC0201]", screen);
             TestApp.Do("answer OK");
             Assert.False(File.Exists(Path.Combine(TestApp.Data, "outside.pdf")));
-            Assert.Equal("", Scalar<string>("iTechRegion.db3", "select DownloadDate from InitialData where DownloadFileName = 'EU_VRF.zip'"));
-            Assert.NotNull(Scalar<string>("iTechRegion.db3", "select UnzipDate from InitialData where DownloadFileName = 'EU_RACPAC.zip'"));
+            Assert.Equal("", TestApp.Scalar<string>("iTechRegion.db3", "select DownloadDate from InitialData where DownloadFileName = 'EU_VRF.zip'"));
+            Assert.NotNull(TestApp.Scalar<string>("iTechRegion.db3", "select UnzipDate from InitialData where DownloadFileName = 'EU_RACPAC.zip'"));
         }
     }
 }

@@ -44,7 +44,7 @@ namespace MobileTechnician.Tests
         /// <summary>The menu, then the commands; returns the last screen.</summary>
         static string FromMenu(params string[] commands)
         {
-            var screen = TestApp.StartAt(() => new UtilityMainPage());
+            var screen = PhoneHost.Host.Start(() => new UtilityMainPage());
             return commands.Length == 0 ? screen : TestApp.Do(commands);
         }
 
