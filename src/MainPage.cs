@@ -299,6 +299,7 @@ namespace MobileTechnician
                     SelectedItem = tab1Page;
                     break;
             }
+            CurrentPage = (Page)SelectedItem;   // a tab tap changes CurrentPage, not SelectedItem
         }
 
 

@@ -577,8 +577,9 @@ namespace MobileTechnician
                             Globals.TSEntry.ErrorCode = "---";
                             Globals.TSEntry.ErrorLED = "---";
                             Globals.TSEntry.ErrorName = "---";
-                            // The log names VRF rows by VrfID: the old series here, not the last VRF series seen.
+                            // The log (VrfID) and the mail (VrfSeriesName) name the old series here, not the last VRF series seen.
                             Globals.TSEntry.VrfID = Globals.TSEntry.InnerModel;
+                            Globals.TSEntry.VrfSeriesName = Globals.TSEntry.InnerModel;
                         
                             Globals.TSEntry.LogWriteNecessary = true;
                             await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);
@@ -623,6 +624,7 @@ namespace MobileTechnician
                     Globals.TSEntry.ErrorLED = "---";
                     Globals.TSEntry.ErrorName = "---";
                     Globals.TSEntry.VrfID = Globals.TSEntry.InnerModel;
+                    Globals.TSEntry.VrfSeriesName = Globals.TSEntry.InnerModel;
                         
                     Globals.TSEntry.LogWriteNecessary = true;
                     await Globals.UsedLog.TroubleshootErrorCodeWriteAsync(null);

@@ -216,13 +216,7 @@ namespace MobileTechnician
 				var pdfFileExist = await tsidFolder.CheckExistsAsync (pdfFileName);
 
 				if (pdfFileExist == ExistenceCheckResult.NotFound) {
-					var item = new RegionDbCheckItem () {
-						TableName = "ModelCheck",
-						UpdateDate = Globals.DateTimeToSQLiteText (new DateTime (1900, 1, 1, 0, 0, 0))
-					};
-					var repo = new RegionDbCheckRepository ();
-					await repo.SaveItem (item);
-					return AppResources.Not_Found_PDF + Globals.ReturnChar [0] + AppResources.Download_Again;
+					return await DbCheckUpdateAsync ("ModelCheck");
 				}
 
 				Globals.TSEntry.PDF = Path.Combine (tsidFolder.Path, pdfFileName);
@@ -279,13 +273,7 @@ namespace MobileTechnician
 				var pdfFileExist = await tsidFolder.CheckExistsAsync (pdfFileName);
 
 				if (pdfFileExist == ExistenceCheckResult.NotFound) {
-					var item = new RegionDbCheckItem () {
-						TableName = "ModelCheck",
-						UpdateDate = Globals.DateTimeToSQLiteText (new DateTime (1900, 1, 1, 0, 0, 0))
-					};
-					var repo = new RegionDbCheckRepository ();
-					await repo.SaveItem (item);
-					return AppResources.Not_Found_PDF + Globals.ReturnChar [0] + AppResources.Download_Again;
+					return await DbCheckUpdateAsync ("ModelCheck");
 				}
 
 				Globals.TSEntry.PDF = Path.Combine (tsidFolder.Path, pdfFileName);

@@ -195,7 +195,7 @@ namespace PhoneHost
                 .Select(c => { try { return new RegionInfo(c.Name); } catch (ArgumentException) { return null; } })
                 .Where(r => r != null && r.TwoLetterISORegionName.All(char.IsLetter))
                 .GroupBy(r => r.TwoLetterISORegionName).Select(g => g.First())
-                .Select(r => new OsCountryItems { CountryCode = r.TwoLetterISORegionName, CountryName = r.DisplayName })
+                .Select(r => new OsCountryItems { CountryCode = r.TwoLetterISORegionName, CountryName = r.EnglishName })
                 .OrderBy(c => c.CountryName, StringComparer.CurrentCulture).ToList();
     }
 

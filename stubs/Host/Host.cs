@@ -291,6 +291,9 @@ namespace PhoneHost
                 case WebView web:
                     var source = (web as CustomWebView)?.Uri ?? (web.Source as UrlWebViewSource)?.Url ?? (web.Source != null ? "(html)" : "(none)");
                     var file = source.StartsWith("file://") ? new Uri(source).LocalPath : source;
+                    // A relative path is the app's, under its local root folder (where PdfViewPage checks it).
+                    if (web is CustomWebView { Uri: not null } && !Path.IsPathRooted(file) && !file.Contains("://"))
+                        file = Path.Combine(AwsUtility.GetLocalRootFolder(), file);
                     Add(sb, e, name, "web", source + (Path.IsPathRooted(file) ? (File.Exists(file) ? " (exists)" : " (missing)") : ""));
                     return;
                 case SKCanvasView canvas:

@@ -205,18 +205,40 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
-        public void AMissingPdfShowsNotFoundPdfAndMarksTheModelDataForDownload()
+        public void AMissingPdfShowsNotFoundPdfAndTheAdvisedUpdateDownloadsItAgain()
+        {
+            File.Delete(Path.Combine(TestApp.Data, "ModelData/RACPAC/R100/R100_02.pdf"));
+            Assert.Contains("ALERT \"\": The PDF was not found.\\nDownload again", LookUpHeatExchangerSensorOfAse09A());
+            Do("answer OK");
+            Assert.Equal("1900/01/01 00:00:00", TestApp.Scalar<string>("iTechRegion.db3", "select UpdateDate from RegionDBCheck where TableName = ?", "ModelCheck"));
+
+            Do("back", "back", "back", "back");
+            Assert.Contains("New data exists", Do("tap btnUpdate"));
+            Do("answer OK");
+            Assert.Contains(Pdf("RACPAC/R100/R100_02.pdf"), LookUpHeatExchangerSensorOfAse09A());
+        }
+
+        string LookUpHeatExchangerSensorOfAse09A()
         {
             Tap("RAC/PAC");
             Tap("Indoor unit |");
-            Tap("AUE18B");
+            Tap("ASE09A");
+            Tap("Outdoor unit |");
+            Tap("AOE09A");
             Do("tap btnDone");
             Tap("Outdoor unit error code");
-            Up(1);
+            Up(2);
+            Assert.Contains("lblErrorName: Heat exchanger sensor error", screen);
             Do("tap btnDone");
-            Assert.Contains("ALERT \"\": The PDF was not found.\\nDownload again", Tap("Outdoor fan motor"));
-            Do("answer OK");
-            Assert.Equal("1900/01/01 00:00:00", TestApp.Scalar<string>("iTechRegion.db3", "select UpdateDate from RegionDBCheck where TableName = ?", "ModelCheck"));
+            return Tap("Heat exchanger sensor");
+        }
+
+        [Fact]
+        public void SetTabPageShowsSettingsAfterTheUserTappedAnotherTab()
+        {
+            Globals.RegionID = "";
+            Do("tap btnUpdate", "answer OK");
+            Assert.Contains("*4 ", Do("tab 1", "tap btnUpdate", "answer OK"));
         }
     }
 }
