@@ -86,17 +86,20 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
-        public void ALanguageChangeRefiltersTheOtherTabs()
+        public void ALanguageChangeShowsItsLabelsKeepsTheAreaAndRefiltersTheOtherTabs()
         {
             Start();
-            TestApp.Do("tab 4", "pick picLang 4");
+            var screen = TestApp.Do("tab 4", "pick picLang 4");
             Assert.Equal("de", Property(Globals.Prop_LanguageCode));
+            Assert.Contains("label lblLanguage: Spracheinstellung", screen);
+            Assert.Contains("*4 Einstellungen*", screen);
+            Assert.Contains("picker pickerTsArea: *0 Europa*", screen);
+            Assert.Equal("EU", Globals.RegionID);
 
-            // No German texts are bundled; the information rows of the language (and of ALL) are shown, with German dates.
-            var screen = TestApp.Do("tab 5");
-            Assert.Equal(new[] { "01.04.2024 Willkommen | Die Daten zur Fehlersuche sind verfügbar.", "01.02.2024 Service hotline | +00 000 0000 000 (Mon-Fri 8:00-18:00)", "|" },
-                Rows(screen));
-            Assert.Contains("5 Information", screen);
+            // The information rows of the language (and of ALL), newest first, with German dates.
+            var rows = Rows(TestApp.Do("tab 5"));
+            Assert.StartsWith("05.04.2024 Neue Dokumente für Europa |", rows[0]);
+            Assert.Contains("01.02.2024 Service hotline | +00 000 0000 000 (Mon-Fri 8:00-18:00)", rows);
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace MobileTechnician.Tests
 
             var screen = TestApp.Do("tap btnAgree");
             Assert.Contains("entryPassword", screen);
-            Assert.Equal(3, Count("iTech.db3", "TroubleshootingRegion"));
+            Assert.Equal(3 * Globals.Languages.Count, Count("iTech.db3", "TroubleshootingRegion"));
             Assert.True(Count("iTech.db3", "AdminArea") > 0);
             Assert.True(Count("iTech.db3", "GDPRCountry") > 0);
             Assert.True(Count("iTech.db3", "CCPACountry") > 0);
