@@ -243,7 +243,7 @@ namespace MobileTechnician
 					Globals.AppException.Ex = new Exception(Resx.AppResources.Download_Check_Failed);
                     await DisplayAlert(Resx.AppResources.Contact_your_service_personnel, Globals.AppException.DisplayMessage(false), Resx.AppResources.OK);
 					btnAgree.IsEnabled = true;
-                    btnAgree.Text = Resx.AppResources.Yes;
+                    btnAgree.Text = Resx.AppResources.Accept;
 					return;
 				}
 				// The DB check file is stored in downloadRootFolder. The next two steps read it
@@ -254,7 +254,7 @@ namespace MobileTechnician
 					Globals.AppException.Ex = new Exception(Resx.AppResources.Download_Check_Failed);
                     await DisplayAlert(Resx.AppResources.Contact_your_service_personnel, Globals.AppException.DisplayMessage(false), Resx.AppResources.OK);
 					btnAgree.IsEnabled = true;
-                    btnAgree.Text = Resx.AppResources.Yes;
+                    btnAgree.Text = Resx.AppResources.Accept;
                     return;
 				}
 				DbCheckRepository commonDbCheck = new DbCheckRepository();
@@ -266,7 +266,7 @@ namespace MobileTechnician
 					Globals.AppException.Ex = new Exception(Resx.AppResources.Download_Check_Failed);
                     await DisplayAlert(Resx.AppResources.Contact_your_service_personnel, Globals.AppException.DisplayMessage(false), Resx.AppResources.OK);
 					btnAgree.IsEnabled = true;
-                    btnAgree.Text = Resx.AppResources.Yes;
+                    btnAgree.Text = Resx.AppResources.Accept;
                     return;
 				}
 
@@ -277,7 +277,7 @@ namespace MobileTechnician
 					Globals.AppException.Ex = new Exception(Resx.AppResources.Download_Check_Failed);
                     await DisplayAlert(Resx.AppResources.Contact_your_service_personnel, Globals.AppException.DisplayMessage(false), Resx.AppResources.OK);
 					btnAgree.IsEnabled = true;
-                    btnAgree.Text = Resx.AppResources.Yes;
+                    btnAgree.Text = Resx.AppResources.Accept;
                     return;
 				}
 				// This is set only when the download, the check and the table update have all

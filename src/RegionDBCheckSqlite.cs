@@ -253,9 +253,7 @@ namespace MobileTechnician
                     // テーブルデータ取得
                     if (!await AwsUtility.S3Download(awsFolderName, downloadFileName, downloadRootFolder, string.Empty))
                     {
-                        // A failed download stops the loop but still reaches the code below, which
-                        // clears the pending list and returns true.
-                        break;
+                        return false;
                     }
                     IFile downloadedFile = await downloadRootFolder.GetFileAsync(downloadFileName);
                     // Zip downloads are unpacked into a folder named after the table, which must

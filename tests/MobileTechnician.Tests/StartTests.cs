@@ -40,6 +40,28 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public void AnAcceptWhoseCheckFileFailsToLoadStaysOnTheLicenceWithItsAcceptButton()
+        {
+            TestApp.StartApp();
+            var url = Globals.ContentBaseUrl;
+            string screen;
+            try
+            {
+                Globals.ContentBaseUrl = url + "missing/";
+                screen = TestApp.Do("tap btnAgree");
+            }
+            finally
+            {
+                Globals.ContentBaseUrl = url;
+            }
+            Assert.Contains(Resx.AppResources.Download_Check_Failed, screen);
+
+            screen = TestApp.Do("answer OK");
+            Assert.Contains("button btnAgree: " + Resx.AppResources.Accept + "\n", screen);
+            Assert.DoesNotContain("entryPassword", screen);
+        }
+
+        [Fact]
         public void AnOfflineFirstStartShowsTheStartErrorPage()
         {
             TestApp.Wipe();

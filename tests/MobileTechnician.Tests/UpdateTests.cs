@@ -109,6 +109,26 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public void ARegionTableThatFailsToDownloadFailsTheUpdateAndKeepsItsDate()
+        {
+            FirstDownload("EU");
+            Load("content-v2");
+            try
+            {
+                Globals.S3Client.DeleteObjectAsync("cdn.mt-content.example", "EU/v1/RegionInformation.tsv").Wait();
+                var screen = TestApp.Do("tab 1", "tap btnUpdate", "answer OK");
+                Assert.Contains(R.Failed_Download, screen);
+                Assert.Contains("update2.png", TestApp.Do("answer OK"));
+                Assert.Equal("2024/04/05 09:00:00", RegionDate("RegionInformation"));
+                Assert.Equal(true, Application.Current.Properties[Globals.Prop_LatestDataUpdateFailed]);
+            }
+            finally
+            {
+                Load("content");
+            }
+        }
+
+        [Fact]
         public void ChangingTheAreaInSettingsReplacesTheRegionData()
         {
             FirstDownload("EU");
