@@ -131,12 +131,15 @@ namespace MobileTechnician
 				//アプリケーションの初期化処理が正常に完了し、メインページを開く
 				try
 				{
-					// If building MainPage throws, the exception is swallowed and no MainPage is
-					// set.
+					// If building MainPage throws, the start-up error page reports it instead.
 					this.MainPage = new MainPage();
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					Globals.AppException.ExCode = Globals.ExceptionCode.App_Initialize;
+					Globals.AppException.Ex = new Exception(ex.Message + Globals.ReturnChar[0] +
+										Globals.AppException.AppInitialProcessTerminatedMessage(), ex);
+					this.MainPage = new AppStartErrorPage();
 				}
 			}
 			else
@@ -686,7 +689,11 @@ namespace MobileTechnician
 				}
 
 			}
-			catch (Exception) { }
+			catch (Exception ex)
+			{
+				Globals.AppException.ExCode = Globals.ExceptionCode.LocalDb_Read_Failed;
+				Globals.AppException.Ex = ex;
+			}
 		}
 
 	}

@@ -90,9 +90,8 @@ namespace MobileTechnician
         //------------------------------------------------------
         protected override bool OnBackButtonPressed()
         {
-            // Returning false hands the back press to the default handling instead of consuming it
-            // here.
-            return false;
+            // Returning true consumes the back press, so the page stays.
+            return true;
         }
     }
 }

@@ -72,6 +72,7 @@ namespace MobileTechnician.Tests
             Assert.IsType<AppStartErrorPage>(Application.Current.MainPage);
             Assert.Contains("network function is off", screen);
             Assert.Contains("buttonBugReport", screen);
+            Assert.DoesNotContain("not handled", TestApp.Do("back"));
         }
     }
 }
