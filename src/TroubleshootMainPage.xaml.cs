@@ -578,8 +578,8 @@ namespace MobileTechnician
             // ダウンロードのルート
             var localRootFolder = AwsUtility.GetLocalRootFolder();
             // An empty root means no storage location is available. The early return happens
-            // before the try, so this path skips the finally block, and _nowCheckingDownloadData
-            // stays as the caller set it.
+            // before the try, so this path skips the finally block and clears
+            // _nowCheckingDownloadData itself.
             if (string.IsNullOrEmpty(localRootFolder))
             {
                 if (masterPage != null)
@@ -588,6 +588,7 @@ namespace MobileTechnician
                 }
                 var dialogMessage = MobileTechnician.Resx.AppResources.Sd_Not_Found + Globals.ReturnChar[0] + MobileTechnician.Resx.AppResources.Insert_Sd_Card;
                 await DisplayAlert("", dialogMessage, MobileTechnician.Resx.AppResources.OK);
+                _nowCheckingDownloadData = false;
                 return false;
             }
 
@@ -773,10 +774,9 @@ namespace MobileTechnician
                     }
 
                     var updateResult = await UpdateAllData(appRootFolder);
-                    // Only a manual update shows the failure dialog and returns early. An
-                    // automatic run goes on to the checks below using whatever flags UpdateAllData
-                    // set.
-                    if (manually == true && updateResult == false)
+                    // A failed update, manual or automatic, shows the failure dialog and returns
+                    // early.
+                    if (updateResult == false)
                     {
                         await DisplayAlert("", MobileTechnician.Resx.AppResources.Failed_Download + Globals.ReturnChar[0] + Globals.AppException.DisplayMessage(false), MobileTechnician.Resx.AppResources.OK);
                         btnUpdate.Image = "update2.png";

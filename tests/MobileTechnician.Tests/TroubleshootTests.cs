@@ -240,5 +240,41 @@ namespace MobileTechnician.Tests
             Do("tap btnUpdate", "answer OK");
             Assert.Contains("*4 ", Do("tab 1", "tap btnUpdate", "answer OK"));
         }
+
+        [Fact]
+        public void AnUpdateWithoutItsStorageCardAsksForTheCardAndTheNextUpdateStillRuns()
+        {
+            Globals.UseExternalStorage = true;
+            try
+            {
+                Assert.Contains(Resx.AppResources.Sd_Not_Found, Do("tap btnUpdate"));
+                Do("answer OK");
+            }
+            finally
+            {
+                Globals.UseExternalStorage = false;
+            }
+            Assert.Contains("[progress] " + Resx.AppResources.Now_Checking, Do("tap btnUpdate"));
+        }
+
+        [Fact]
+        public void ADailyCheckWhoseTableFailsToLoadShowsTheFailure()
+        {
+            TestApp.Scalar<int>("iTechRegion.db3", "update RegionDBCheck set UpdateDate = ? where TableName = ?", "1900/01/01 00:00:00", "AdUrl");
+            Globals.S3Client.DeleteObjectAsync("cdn.mt-content.example", "EU/v1/AdUrl.tsv").Wait();
+            try
+            {
+                Globals.LastAppViewDate = Globals.LastUpdateDate = DateTime.Now.Date.AddDays(-1);
+                Assert.Contains(Resx.AppResources.New_data_exist_download, Do("tab 2", "tab 1"));
+                Assert.Contains(Resx.AppResources.Failed_Download, Do("answer OK"));
+                Assert.Contains("update2.png", Do("answer OK"));
+            }
+            finally
+            {
+                Globals.S3Client.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = "cdn.mt-content.example", Key = "EU/v1/AdUrl.tsv",
+                    ContentBody = TestApp.Content("EU/v1/AdUrl.tsv"), CannedACL = Amazon.S3.S3CannedACL.PublicRead }).Wait();
+                Globals.AppException.ExCode = Globals.ExceptionCode.None;
+            }
+        }
     }
 }
