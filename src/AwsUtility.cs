@@ -153,7 +153,7 @@ namespace MobileTechnician
 
                 // Waiting for the response stops after 5 seconds, but the body copy below has no
                 // time limit.
-                WebResponse webRes = await ((HttpWebRequest)HttpWebRequest.Create(Globals.ContentBaseUrl + resourceName)).GetResponseAsync().Timeout(TimeSpan.FromSeconds(5));
+                using WebResponse webRes = await ((HttpWebRequest)HttpWebRequest.Create(Globals.ContentBaseUrl + resourceName)).GetResponseAsync().Timeout(TimeSpan.FromSeconds(5));
 
                 IFolder localfolder = downloadRootFolder;
                 if (!string.IsNullOrEmpty(localFolderPath))
@@ -354,7 +354,7 @@ namespace MobileTechnician
             {
                 // The URL and file name are joined with no separator, so url must end with "/".
                 // The timeout here is 30 seconds.
-                WebResponse webRes = await ((HttpWebRequest)HttpWebRequest.Create(url + downloadFileName)).GetResponseAsync().Timeout(TimeSpan.FromSeconds(30));
+                using WebResponse webRes = await ((HttpWebRequest)HttpWebRequest.Create(url + downloadFileName)).GetResponseAsync().Timeout(TimeSpan.FromSeconds(30));
 
                 IFolder localfolder = downloadRootFolder;
                 if (!string.IsNullOrEmpty(localFolderPath))

@@ -13,6 +13,8 @@ namespace MobileTechnician
             var timeoutTask = Task.Delay(timeout);
             // On timeout the original task keeps running and its result or exception is dropped.
             if ((await Task.WhenAny(task, timeoutTask)) == timeoutTask) throw new TimeoutException();
+            // Awaiting the finished task rethrows its own exception.
+            await task;
         }
 
         public static async Task<T> Timeout<T>(this Task<T> task, TimeSpan timeout)
