@@ -784,6 +784,7 @@ namespace MobileTechnician
 		public static class UsedLog
 		{
 			private static SortedDictionary<int, int> _functionUserLog = null;
+			private static string _functionUserLogDay = null;
 
 			private static PCLStorage.IFolder _localStrage = null;
 			private static PCLStorage.IFolder _uploadFolder = null;
@@ -808,10 +809,9 @@ namespace MobileTechnician
 
 			private static async Task GetUsedFunctionCurrentLogDataAsync(FunctionPageId functionId)
 			{
-				// The counters are reloaded only when they were never loaded or lack this id.
-				// After midnight the old day's counts stay in memory and are written into the new
-				// day's file.
-				if (_functionUserLog == null || !_functionUserLog.ContainsKey((int)functionId))
+				// The counters are reloaded when they were never loaded, lack this id or were loaded
+				// on an earlier day, so a new day's file starts from its own counts.
+				if (_functionUserLog == null || !_functionUserLog.ContainsKey((int)functionId) || _functionUserLogDay != DateTime.Now.ToString("yyyyMMdd"))
 				{
 					_functionUserLog = new SortedDictionary<int, int>();
 
@@ -828,6 +828,7 @@ namespace MobileTechnician
 					// after midnight can land in a different file from the one just read.
 					var savedDate = DateTime.Now;
 					string saveFileName = savedDate.ToString("yyyyMMdd") + ".csv";
+					_functionUserLogDay = savedDate.ToString("yyyyMMdd");
 
 					if (await savedFolder.CheckExistsAsync(saveFileName) == PCLStorage.ExistenceCheckResult.FileExists)
 					{

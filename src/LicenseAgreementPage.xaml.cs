@@ -391,8 +391,9 @@ namespace MobileTechnician
 			_regionItems = await repository.GetItems(Globals.UseLanguageCode);
 			// The region handler is detached while the list is rebuilt. Otherwise clearing and
 			// refilling the items would fire it and overwrite Globals.RegionID with whatever index
-			// the rebuilt list lands on. It is attached again after the saved region is
-			// reselected.
+			// the rebuilt list lands on. It is attached again before the saved region (or the
+			// first one, when the saved region is not in the new list) is reselected, so
+			// Globals.RegionID follows the shown region.
 			pickerRegion.SelectedIndexChanged -= OnPickerReagionSelectedIndexChanged;
 			pickerRegion.Items.Clear();
 			int selectIndex = 0;
@@ -409,8 +410,8 @@ namespace MobileTechnician
 			// This must run after Localize.SetLocale, so the labels pick up the newly chosen
 			// language.
 			SetControlText();
-			pickerRegion.SelectedIndex = selectIndex;
 			pickerRegion.SelectedIndexChanged += OnPickerReagionSelectedIndexChanged;
+			pickerRegion.SelectedIndex = selectIndex;
 		}
 
 		private void OnPickerReagionSelectedIndexChanged(object sender, EventArgs args)

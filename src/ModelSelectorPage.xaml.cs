@@ -156,7 +156,7 @@ namespace MobileTechnician
                             {
                                 oldModelDictionary.Add(item.OutdoorModelName, item.ModelName);
                             }
-                            if (item.OutdoorModelName == _selectmodel)
+                            if (item.OutdoorModelName == _selectmodel && item.OutdoorModelName.ToUpper().StartsWith(inputModel))
                             {
                                 select = items.Count - 1;
                             }
@@ -233,7 +233,7 @@ namespace MobileTechnician
                             {
                                 oldModelDictionary.Add(item.OutdoorModelName, item.ModelName);
                             }
-                            if (item.OutdoorModelName == _selectmodel)
+                            if (item.OutdoorModelName == _selectmodel && item.OutdoorModelName.ToUpper().StartsWith(inputModel))
                             {
                                 select = items.Count - 1;
                             }
@@ -280,11 +280,13 @@ namespace MobileTechnician
                     oldModelItems  = await new ModelRacPacRepository().GetOldSeriesItems();
                     break;
                 case PageId.OldVrfOutdoor:
-                    // This prefixes InnerModel with "AS-" every time the list is loaded for this
+                    // This prefixes InnerModel with "AS-" when the list is first loaded for this
                     // page, and SetControlText later uses InnerModel as the title. Loading runs
-                    // only while modelItems is empty, so it normally happens once per page
-                    // instance.
-                    Globals.TSEntry.InnerModel = "AS-" + Globals.TSEntry.InnerModel;
+                    // again while modelItems is empty, so the prefix is added only once.
+                    if (!Globals.TSEntry.InnerModel.StartsWith("AS-"))
+                    {
+                        Globals.TSEntry.InnerModel = "AS-" + Globals.TSEntry.InnerModel;
+                    }
                     modelItems = await new ModelRacPacRepository().GetModelsOutdoorAll();
                     break;
                 case PageId.WirelessLan:

@@ -15,8 +15,9 @@ namespace MobileTechnician
         /// </summary>
         public static Stream GetObject(string resourceName)
         {
-            // The assembly and its resource names are read once and cached for later calls.
-            if (Assembly == null)
+            // The assembly and its resource names are read once and cached for later calls; Names
+            // is set last, so a caller that sees it also sees Assembly.
+            if (Names == null)
             {
                 Assembly = typeof(ResourceLoader).GetTypeInfo().Assembly;
                 Names = Assembly.GetManifestResourceNames();

@@ -391,6 +391,12 @@ namespace MobileTechnician
 				return;
 			}
 
+			// The constructor builds no pickers or Done button when loading fails.
+			if (this.btnDone == null)
+			{
+				return;
+			}
+
 			// Other
 			this.btnDone.Text = AppResources.Done;
 
