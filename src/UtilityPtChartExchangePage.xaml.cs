@@ -37,6 +37,7 @@ namespace MobileTechnician
         private List<PtChartItem> m_ItemsF { get; set; }
         //キー長押し制御
         private bool _timerRunning;
+        private int _timerCount;                       //最後に始めたタイマーの番号
 
         //----------------------------------------
         //構築
@@ -630,11 +631,13 @@ namespace MobileTechnician
             //押下げ継続中フラグON
             _timerRunning = true;
             // The timer repeats a step every 100 ms while _timerRunning is set. It stops by
-            // returning false, either at the minimum or after MinusTouchUp clears the flag.
+            // returning false, either at the minimum, after MinusTouchUp clears the flag, or when
+            // a new press has started a timer of its own.
+            var timerCount = ++_timerCount;
             Device.StartTimer(TimeSpan.FromMilliseconds(100.0), () =>
             {
                 //押下げ継続中
-                if (_timerRunning)
+                if (_timerRunning && timerCount == _timerCount)
                 {
                     //キーダウン処理
                     CountDown();
@@ -748,10 +751,11 @@ namespace MobileTechnician
 
             //押下げ継続中フラグON
             _timerRunning = true;
+            var timerCount = ++_timerCount;
             Device.StartTimer(TimeSpan.FromMilliseconds(100.0), () =>
             {
                 //押下げ継続中
-                if (_timerRunning)
+                if (_timerRunning && timerCount == _timerCount)
                 {
                     //キーダウン処理
                     CountUp();
@@ -927,6 +931,9 @@ namespace MobileTechnician
 
                         //ptValueをここで四捨五入した値に入れ替える
                         ptValue = ivalue;
+                        // The entry shows the rounded value too: the slider does not rewrite it when
+                        // its value stays, and other handlers int.Parse this text.
+                        tempEntry.Text = GetTemparatureText(ivalue);
                         sliderPt.Value = ivalue;
                         TempToPresChange(ivalue);
                     }

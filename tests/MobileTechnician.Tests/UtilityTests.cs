@@ -141,6 +141,27 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task AFractionalTemperatureIsShownRoundedForTheUnitAndLiquidGasChanges()
+        {
+            await LoadPtChart();
+            // The menu in a tab beside another, as in the app: leaving the tab and coming back shows the page again.
+            PhoneHost.Host.Start(() => new Xamarin.Forms.Application { MainPage = new Xamarin.Forms.TabbedPage
+                { Children = { new Xamarin.Forms.NavigationPage(new UtilityMainPage()), new Xamarin.Forms.ContentPage() } } });
+
+            // 10.4 rounds to the slider's 10; back from another tab after the pressure unit changed.
+            TestApp.Do("tap 3", "tap 2", "type tempEntry 10", "type tempEntry 10.4", "tab 2");
+            Globals.UsePressureUnit = Globals.UnitPressure.kPa;
+            var screen = TestApp.Do("tab 1");
+            Assert.DoesNotContain("[crash]", screen);
+            Assert.Contains("presEntry: \"980\"", screen);
+
+            // R410A at 10 °C: gas 977 kPa, and the slider keeps the temperature range.
+            screen = TestApp.Do("type tempEntry 10.4", "pick scType 1");
+            Assert.Contains("presEntry: \"977\"", screen);
+            Assert.Contains("sliderPt: 10 (-40..65)", screen);
+        }
+
+        [Fact]
         public async Task PressureToTemperatureTakesTheNearestRow()
         {
             await LoadPtChart();
