@@ -129,9 +129,12 @@ namespace MobileTechnician
         {
             _calcMode = CalcMode.Clear;
             // Index 0 is the first height preset, and its value is copied into the box so height
-            // is never empty after Clear.
+            // is never empty after Clear. Before the presets are loaded (or when the load failed)
+            // there is none to copy.
             pickerHeight.SelectedIndex = 0;
-            entryHeight.Text = _heights.ElementAt(0).Value.ToString("f1", Globals.BaseCulture.NumberFormat);
+            if (_heights.Count != 0) {
+                entryHeight.Text = _heights.ElementAt(0).Value.ToString("f1", Globals.BaseCulture.NumberFormat);
+            }
             entryArea.Text = string.Empty;
             entryRef.Text = string.Empty;
             ChangeSelectColor(_calcMode);
@@ -165,7 +168,7 @@ namespace MobileTechnician
                 if (entry != null && entry == entryHeight) {
                     if (pickerHeight.SelectedIndex != _heights.Count - 1) {
                         var base_height = _heights[pickerHeight.SelectedItem.ToString()];
-                        var input_height = double.Parse(entryHeight.Text);
+                        var input_height = double.Parse(entryHeight.Text, Globals.BaseCulture.NumberFormat);
                         if (base_height != input_height) {
                             pickerHeight.SelectedIndex = _heights.Count - 1;
                         }
@@ -187,7 +190,11 @@ namespace MobileTechnician
 
                 // Focusing the height box does not change _calcMode, so a height edit recalculates
                 // in the last area or charge direction. Clear mode falls into the charge branch
-                // and stops there while the charge box is empty.
+                // and stops there while the charge box is empty. The no-restriction text in the
+                // area box is no area, so it is calculated again from the charge.
+                if (_calcMode == CalcMode.Area && entryArea.Text == AppResources.WithoutRestriction) {
+                    _calcMode = CalcMode.Refrigerant;
+                }
                 var setting = 0.0;
                 if (_calcMode == CalcMode.Area) {
                     if (string.IsNullOrEmpty(entryArea.Text)) return;

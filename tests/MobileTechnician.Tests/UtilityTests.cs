@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -202,6 +203,42 @@ namespace MobileTechnician.Tests
 
             // Back from 2.026 kg: 2.026 / (0.23025 × 2.2) = 4.00 m² is above the formula's 2.61 m².
             Assert.Contains("entryArea: \"4.00\"", TestApp.Do("type entryRef 2.026"));
+        }
+
+        [Fact]
+        public async Task TheAreaBoxLeftUneditedKeepsTheChargeWithoutRestriction()
+        {
+            await LoadStandards("EU");
+            var screen = FromMenu("tap 4", "type entryRef 1", "type entryArea Without restriction");
+            Assert.Contains("entryArea: \"Without restriction\"", screen);
+            Assert.Contains("entryRef: \"1.000\"", screen);
+        }
+
+        [Fact]
+        public async Task AnUnchangedPresetHeightStaysPresetUnderACommaDecimalDevice()
+        {
+            await LoadStandards("EU");
+            FromMenu("tap 4");
+            // The device's culture (de) on the main thread; the app's language stays en.
+            await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => CultureInfo.CurrentCulture = new CultureInfo("de"));
+            try
+            {
+                Assert.Contains("*0 Cassette*", TestApp.Do("type entryHeight 2.2"));
+            }
+            finally
+            {
+                await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture);
+            }
+        }
+
+        [Fact]
+        public async Task ClearAfterAFailedLoadOfTheStandards()
+        {
+            await LoadStandards("EU");
+            FromMenu();
+            // The table is gone after the menu counted its rows, so the page's own load throws.
+            TestApp.Scalar<int>("iTechRegion.db3", "drop table IEC60335_2_40");
+            Assert.Contains("entryArea: \"\"", TestApp.Do("tap 4", "tap buttonClear"));
         }
 
         [Fact]
