@@ -313,6 +313,8 @@ namespace MobileTechnician
             }
             catch (Exception)
             {
+                // The rows are read again when the page next appears.
+                lastUpdateDate = DateTime.MinValue;
             }
         }
         //レビューオーナー回答　遷移から復帰直後にタップすると

@@ -30,16 +30,16 @@ namespace MobileTechnician
         public string SelectedValue
         {
             get { return selectedValue; }
-            // Both ValueChanged and the property change notification fire only when a ValueChanged
-            // handler is attached, and they fire even if the value did not change.
+            // ValueChanged fires only when a handler is attached, the property change notification
+            // always; both fire even if the value did not change.
             set
             {
                 selectedValue = value;
                 if (ValueChanged != null)
                 {
                     ValueChanged(this, EventArgs.Empty);
-                    OnPropertyChanged("SelectedValue");
                 }
+                OnPropertyChanged("SelectedValue");
             }
         }
 

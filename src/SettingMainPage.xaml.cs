@@ -340,7 +340,7 @@ namespace MobileTechnician
                     if (!await masterPage.tmPage.DeleteRegionDataAsync())
                     {
                         var index = 0;
-                        var currentIndex = 0;
+                        var currentIndex = -1;
                         foreach (var item in _tsRegionItems)
                         {
                             if (item.RegionID == Globals.RegionID)
@@ -371,7 +371,7 @@ namespace MobileTechnician
                 else
                 {
                     var index = 0;
-                    var currentIndex = 0;
+                    var currentIndex = -1;
                     foreach (var item in _tsRegionItems)
                     {
                         if (item.RegionID == Globals.RegionID)
@@ -667,6 +667,10 @@ namespace MobileTechnician
                 catch (System.Exception)
                 {
                     // ダウンロードフォルダー削除できない
+                    // The copy is complete while the source is partly deleted, so the new storage is used.
+                    Globals.UseExternalStorage = newExternalStrage;
+                    Application.Current.Properties[Globals.Prop_UseExternalStorage] = Globals.UseExternalStorage;
+                    await Application.Current.SavePropertiesAsync();
                     masterPage.ShowSpinnerProgressDialog(false, "");
                     await DisplayAlert("", AppResources.Move_Data_Faild, AppResources.OK);
                     return;
@@ -1231,6 +1235,7 @@ namespace MobileTechnician
             {
                 imgAdAttention.IsVisible = true;
                 lblAdAttention.IsVisible = true;
+                MessagingCenter.Send<SettingMainPage, bool>(this, "SettingMainPage_AdEnabled", false);
             }
             else
             {

@@ -221,9 +221,8 @@ namespace MobileTechnician
                         // and with GraduateY being a tenth of a grid step it lands 4 grid lines
                         // down, on the "-60" label.
                         int levelY = result.Level * -1 - 20;
-                        // The plot area starts PlotMessage below the top, but this offset is left
-                        // out, so the peak sits about 5 units above the matching grid line.
-                        float lpy = _pd24.GraduateY * levelY;
+                        // The plot area starts PlotMessage below the top, as the grid lines do.
+                        float lpy = _pd24.GraduateY * levelY + PlotMessage;
 
                         textPaint.Color = PointingColors[result.PointColorNumber].ToSKColor();
                         canvas.DrawText(result.SSID, lpx, lpy, textPaint);
