@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -141,6 +142,27 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task AFractionalTemperatureIsShownRoundedForTheUnitAndLiquidGasChanges()
+        {
+            await LoadPtChart();
+            // The menu in a tab beside another, as in the app: leaving the tab and coming back shows the page again.
+            PhoneHost.Host.Start(() => new Xamarin.Forms.Application { MainPage = new Xamarin.Forms.TabbedPage
+                { Children = { new Xamarin.Forms.NavigationPage(new UtilityMainPage()), new Xamarin.Forms.ContentPage() } } });
+
+            // 10.4 rounds to the slider's 10; back from another tab after the pressure unit changed.
+            TestApp.Do("tap 3", "tap 2", "type tempEntry 10", "type tempEntry 10.4", "tab 2");
+            Globals.UsePressureUnit = Globals.UnitPressure.kPa;
+            var screen = TestApp.Do("tab 1");
+            Assert.DoesNotContain("[crash]", screen);
+            Assert.Contains("presEntry: \"980\"", screen);
+
+            // R410A at 10 °C: gas 977 kPa, and the slider keeps the temperature range.
+            screen = TestApp.Do("type tempEntry 10.4", "pick scType 1");
+            Assert.Contains("presEntry: \"977\"", screen);
+            Assert.Contains("sliderPt: 10 (-40..65)", screen);
+        }
+
+        [Fact]
         public async Task PressureToTemperatureTakesTheNearestRow()
         {
             await LoadPtChart();
@@ -181,6 +203,42 @@ namespace MobileTechnician.Tests
 
             // Back from 2.026 kg: 2.026 / (0.23025 × 2.2) = 4.00 m² is above the formula's 2.61 m².
             Assert.Contains("entryArea: \"4.00\"", TestApp.Do("type entryRef 2.026"));
+        }
+
+        [Fact]
+        public async Task TheAreaBoxLeftUneditedKeepsTheChargeWithoutRestriction()
+        {
+            await LoadStandards("EU");
+            var screen = FromMenu("tap 4", "type entryRef 1", "type entryArea Without restriction");
+            Assert.Contains("entryArea: \"Without restriction\"", screen);
+            Assert.Contains("entryRef: \"1.000\"", screen);
+        }
+
+        [Fact]
+        public async Task AnUnchangedPresetHeightStaysPresetUnderACommaDecimalDevice()
+        {
+            await LoadStandards("EU");
+            FromMenu("tap 4");
+            // The device's culture (de) on the main thread; the app's language stays en.
+            await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => CultureInfo.CurrentCulture = new CultureInfo("de"));
+            try
+            {
+                Assert.Contains("*0 Cassette*", TestApp.Do("type entryHeight 2.2"));
+            }
+            finally
+            {
+                await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture);
+            }
+        }
+
+        [Fact]
+        public async Task ClearAfterAFailedLoadOfTheStandards()
+        {
+            await LoadStandards("EU");
+            FromMenu();
+            // The table is gone after the menu counted its rows, so the page's own load throws.
+            TestApp.Scalar<int>("iTechRegion.db3", "drop table IEC60335_2_40");
+            Assert.Contains("entryArea: \"\"", TestApp.Do("tap 4", "tap buttonClear"));
         }
 
         [Fact]
