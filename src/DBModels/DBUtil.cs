@@ -167,8 +167,8 @@ namespace MobileTechnician.DBModels
                 using (Stream inStream = MobileTechnician.Resources.MtDb)
                 {
                     int loopMax = 50;
-                    // Each retry reopens the output, but the input stream is not rewound, so a
-                    // retry after a partial copy starts from where the last one stopped.
+                    // Each retry reopens the output and rewinds the input, so a retry after a
+                    // partial copy writes the whole database again.
                     for (int i = 0; i <= loopMax; i++)
                     {
                         try
@@ -176,6 +176,7 @@ namespace MobileTechnician.DBModels
                             //データベースの作成
                             using (Stream outStream = await dbNewFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite).ConfigureAwait(false))
                             {
+                                inStream.Position = 0;
                                 await inStream.CopyToAsync(outStream).ConfigureAwait(false);
                                 break;
                             }
@@ -256,6 +257,7 @@ namespace MobileTechnician.DBModels
                             //データベースの作成
                             using (Stream outStream = await dbNewFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite).ConfigureAwait(false))
                             {
+                                inStream.Position = 0;
                                 await inStream.CopyToAsync(outStream).ConfigureAwait(false);
                                 break;
                             }
