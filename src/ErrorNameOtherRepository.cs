@@ -166,15 +166,14 @@ namespace MobileTechnician
         {
             try
             {
-                // The delete runs outside the transaction, so a rollback leaves the table empty
-                // rather than restoring the old rows.
-                await DeleteItemAll();
-
                 using (var conn = await Globals.DBConn.ConnectionCommon())
                 {
                     try
                     {
                         conn.BeginTransaction();
+                        // The delete runs inside the transaction, so a rollback restores the old
+                        // rows.
+                        conn.DeleteAll<ErrorNameOtherItem>();
 
                         string[] lines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.RemoveEmptyEntries);
 

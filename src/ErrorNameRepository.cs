@@ -161,12 +161,12 @@ namespace MobileTechnician {
 		/// </summary>
 		public async Task InsertFromTsvWithTransaction(string saveddata) {
 			try {
-				// The table is emptied before the transaction starts, so a later rollback restores
-				// the empty table, not the old rows.
-				await DeleteItemAll();
 				using (var conn = await Globals.DBConn.ConnectionCommon()) {
 					try {
 						conn.BeginTransaction();
+						// The table is emptied inside the transaction, so a rollback restores the
+						// old rows.
+						conn.DeleteAll<ErrorNameItem>();
 						// Splitting keeps empty entries, which the next check skips, so blank
 						// lines and a trailing separator are harmless.
 						var lines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.None);

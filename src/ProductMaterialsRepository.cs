@@ -221,15 +221,14 @@ namespace MobileTechnician
         {
             try
             {
-                // The delete runs on its own connection before the transaction, so if the insert
-                // rolls back the table is left empty rather than restored.
-                await DeleteItemAll();
-
                 using (var conn = await Globals.DBConn.ConnectionCommon())
                 {
                     try
                     {
                         conn.BeginTransaction();
+                        // The delete runs inside the transaction, so if the insert rolls back the
+                        // old rows are restored.
+                        conn.DeleteAll<ProductMaterialsItem>();
 
                         string[] lines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.RemoveEmptyEntries);
 

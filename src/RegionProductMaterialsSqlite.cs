@@ -250,9 +250,6 @@ namespace MobileTechnician
         {
             try
             {
-                // The delete-all runs on its own connection before the transaction, so a failed
-                // insert rolls back only the inserts and leaves the table empty.
-                await DeleteItemAll();	// 全データ削除
                 using (SQLiteConnection conn = await Globals.DBConn.ConnectionRegion())
                 {
                     try
@@ -260,6 +257,9 @@ namespace MobileTechnician
                         // Inserting inside one transaction avoids a commit per row, which the
                         // summary notes is too slow.
                         conn.BeginTransaction();
+                        // The delete-all runs inside the transaction, so a failed insert rolls
+                        // it back too and the old rows stay.
+                        conn.DeleteAll<RegionProductMaterialsItem>();	// 全データ削除
                         string[] datas = saveddata.Split(Globals.ReturnChar, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string info in datas)
                         {

@@ -143,14 +143,14 @@ namespace MobileTechnician
         {
             try
             {
-                // The clear runs on its own connection before the transaction opens, so a failed
-                // import leaves the table empty rather than restoring the old rows.
-                await DeleteItemAll();
                 using (var connection = await Globals.DBConn.ConnectionRegion())
                 {
                     try
                     {
                         connection.BeginTransaction();
+                        // The clear runs inside the transaction, so a failed import restores the
+                        // old rows.
+                        connection.DeleteAll<VrfOutdoorItem>();
                         string[] returnList = saveddata.Split(Globals.ReturnChar, StringSplitOptions.None);
                         foreach (string returnText in returnList)
                         {

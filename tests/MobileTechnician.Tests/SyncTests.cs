@@ -33,6 +33,26 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task AnImportWithABadLineKeepsTheTablesOldRows()
+        {
+            StartBlank();
+            var imports = new (string Db, string Table, Func<string, Task> Import, string Line)[]
+            {
+                ("iTech.db3", "ErrorName", new ErrorNameRepository().InsertFromTsvWithTransaction, "E1\ten\tFan"),
+                ("iTech.db3", "ErrorNameOther", new ErrorNameOtherRepository().InsertFromTsvWithTransaction, "1\tE1\ten\tFan"),
+                ("iTech.db3", "ProductMaterials", new ProductMaterialsRepository().InsertFromTsvWithTransaction, "0\t0\tA1\ta.pdf\ten\t1\tManual"),
+                ("iTechRegion.db3", "RegionProductMaterials", new RegionProductMaterialsRepository().InsertFromTsvWithTransaction, "0\t0\tA1\ta.pdf\ten\t1\tManual"),
+                ("iTechRegion.db3", "VrfOutdoor", new VrfOutdoorRepository().InsertFromTsvWithTransaction, "EUV-112A\tV1"),
+            };
+            foreach (var (db, table, import, line) in imports)
+            {
+                await import(line + "\r\n");
+                await Assert.ThrowsAnyAsync<Exception>(() => import(line + "\r\nshort\r\n"));
+                Assert.Equal(1, TestApp.Scalar<int>(db, "select count(*) from " + table));
+            }
+        }
+
+        [Fact]
         public async Task DbCheckFindsANewerTableAndTheUpdateLoadsIt()
         {
             StartBlank();
