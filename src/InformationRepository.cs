@@ -161,8 +161,8 @@ namespace MobileTechnician {
 			int ret = 0;
 			try {
 				// The lookup uses the wildcards, so an exact-key row may count as existing because
-				// of a None or ALL row; DeleteItem then matches more than one row and deletes
-				// nothing, and Insert on the existing key raises a constraint error.
+				// of a None or ALL row; DeleteItem then deletes by the exact key, which removes
+				// the old row if there is one.
 				if (((await GetItem(item.OS, item.LanguageCode, item.InputDate)).Count()) != 0) {
 					await DeleteItem(item);
 					using (var conn = await Globals.DBConn.ConnectionCommon()) {
@@ -185,9 +185,9 @@ namespace MobileTechnician {
 		public async Task<int> DeleteItem(InformationItem item) {
 			int ret = 0;
 			try {
-				// With wildcard matches, an exact row is deleted only when it is the sole match,
-				// even though the SQL itself deletes by exact key.
-				if (((await GetItem(item.OS, item.LanguageCode, item.InputDate)).Count()) == 1) {
+				// The lookup also matches None and ALL rows, but the SQL deletes by the exact
+				// key only.
+				if (((await GetItem(item.OS, item.LanguageCode, item.InputDate)).Count()) != 0) {
 					using (var conn = await Globals.DBConn.ConnectionCommon()) {
 						string strSQL = "delete from Information where OS = ? and LanguageCode = ? and InputDate = ? ";
 						List<object> param = new List<object>();

@@ -172,10 +172,9 @@ namespace MobileTechnician
             try
             {
                 List<RegionInformationItem> items = await GetItem(item.OS, item.LanguageCode, item.InputDate);
-                // The delete runs only when exactly one row matches, including wildcard OS and
-                // language rows; with more matches the old row stays and the insert that follows
-                // can fail on the key.
-                if (items.Count() == 1)
+                // The lookup also matches wildcard OS and language rows, but the SQL deletes by
+                // the exact key only.
+                if (items.Count() != 0)
                 {
                     using (SQLiteConnection conn = await Globals.DBConn.ConnectionRegion())
                     {

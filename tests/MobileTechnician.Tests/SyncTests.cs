@@ -53,6 +53,21 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task NoticesAreMarkedReadBesideAnAllOsNoticeOfTheSameDate()
+        {
+            StartBlank();
+            var notices = "0\ten\t2024/05/01 09:00:00\t1\tFor all\ta\r\n2\ten\t2024/05/01 09:00:00\t1\tFor Android\tb\r\n";
+            await new InformationRepository().InsertFromTsv(notices);
+            await new RegionInformationRepository().InsertFromTsv(notices);
+
+            await new InformationRepository().SetAlreadyRead();
+            await new RegionInformationRepository().SetAlreadyRead();
+
+            Assert.Equal(0, TestApp.Scalar<int>("iTech.db3", "select count(*) from Information where UpdateFlag != 0"));
+            Assert.Equal(0, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from RegionInformation where UpdateFlag != 0"));
+        }
+
+        [Fact]
         public async Task DbCheckFindsANewerTableAndTheUpdateLoadsIt()
         {
             StartBlank();
