@@ -211,11 +211,10 @@ namespace MobileTechnician
                 {
                     using (var conn = await Globals.DBConn.ConnectionRegion())
                     {
-                        ret = conn.Delete(item);
                         string query = "delete from ModelAtw where ModelName = ? and OutdoorModelName = ? ";
                         var param = new List<object>() { item.ModelName, item.OutdoorModelName };
-                        // The result of the statement by key replaces the row count from Delete,
-                        // so the method returns the rows removed by this query.
+                        // The statement matches both key columns, so the other outdoor models of
+                        // the same indoor model stay; it returns the rows removed.
                         ret = conn.Execute(query, param.ToArray());
 
                     }

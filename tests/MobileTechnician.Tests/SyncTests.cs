@@ -53,6 +53,17 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task DeletingAnAtwPairKeepsThePairsThatShareOneOfItsModels()
+        {
+            StartBlank();
+            var repository = new ModelAtwRepository();
+            await repository.InsertFromTsv("WSA100\tWOA100\t0\tA100\r\nWSA100\tWOA160\t0\tA100\r\nWSA160\tWOA100\t0\tA100\r\n");
+
+            Assert.Equal(1, await repository.DeleteItem(new ModelAtwItem { ModelName = "WSA100", OutdoorModelName = "WOA100" }));
+            Assert.Equal(2, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from ModelAtw"));
+        }
+
+        [Fact]
         public async Task NoticesAreMarkedReadBesideAnAllOsNoticeOfTheSameDate()
         {
             StartBlank();
