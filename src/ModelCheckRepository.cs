@@ -354,13 +354,14 @@ namespace MobileTechnician
 
                     // テーブルの更新
                     if (await DeleteTsDbData(TSID) == false)
-                        continue;
-                    // The result of the reload is not checked, so the update flags below are
-                    // cleared either way.
-                    await UpdateDbData(appRootFolder, kvp.Value, productType);
+                        return false;
+                    // A group that fails to reload fails the update, so the update flags below
+                    // stay set and the group is fetched again on the next run.
+                    if (await UpdateDbData(appRootFolder, kvp.Value, productType) == false)
+                        return false;
                 }
 
-                // Update flags are cleared only after all groups are processed. An exception
+                // Update flags are cleared only after all groups are processed. A failure
                 // earlier leaves them set.
                 foreach (ModelCheckItem mci in allMciList)
                 {
@@ -385,12 +386,11 @@ namespace MobileTechnician
                             continue;
 
                         // ダウンロードしたフォルダ。TSIDフォルダを削除
-                        IFolder productTypeFolder = await (await appRootFolder.GetFolderAsync("ModelData")).GetFolderAsync(mci.ProductType.ToString());
+                        IFolder productTypeFolder = await s3Folder.CreateFolderAsync(mci.ProductType.ToString(), CreationCollisionOption.OpenIfExists);
                         IFolder TsidFolder = productTypeFolder;
 
-                        // The TSID folder may already be gone, so it is deleted only if it exists.
-                        // The ModelData and product-type folders themselves must exist, or
-                        // GetFolderAsync throws into the catch.
+                        // The TSID folder may already be gone or never downloaded, so it is
+                        // deleted only if it exists.
                         ExistenceCheckResult existenceCheckResult = await productTypeFolder.CheckExistsAsync(mci.TSID);
                         if (existenceCheckResult == ExistenceCheckResult.FolderExists)
                         {

@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Xamarin.Forms;
@@ -124,6 +125,63 @@ namespace MobileTechnician.Tests
             }
             finally
             {
+                Load("content");
+            }
+        }
+
+        // Puts one object over the server stand-in's content (Load("content") puts the tree back).
+        static void Put(string key, byte[] body) =>
+            Globals.S3Client.PutObjectAsync(new PutObjectRequest { BucketName = "cdn.mt-content.example", Key = key, InputStream = new MemoryStream(body), CannedACL = S3CannedACL.PublicRead }).Wait();
+
+        // A newer model list for the region: its RegionDBCheck names ModelCheck with a 2025 date.
+        static void PutModelCheck(string region, string modelCheck)
+        {
+            var check = Regex.Replace(TestApp.Content(region + "/v1/RegionDBCheck.tsv"), "ModelCheck\t.*\r\n", "");
+            Put(region + "/v1/RegionDBCheck.tsv", System.Text.Encoding.UTF8.GetBytes(check + "ModelCheck\t2025/01/15 10:00:00\r\n"));
+            Put(region + "/v1/ModelCheck.tsv", System.Text.Encoding.UTF8.GetBytes(modelCheck));
+        }
+
+        [Fact]
+        public void AModelGroupThatFailsToLoadFailsTheUpdateAndStaysFlagged()
+        {
+            FirstDownload("EU");
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(archive.CreateEntry("W100_01.pdf").Open()))
+                writer.Write("%PDF-1.4");
+            try
+            {
+                Put("EU/v1/ModelData/WirelessLan/W100.zip", zip.ToArray());
+                PutModelCheck("EU", "2\tWLA-100\t\tW100\t0\t2025/01/15 10:00:00\r\n");
+                Assert.Contains(R.Failed_Download, TestApp.Do("tab 1", "tap btnUpdate", "answer OK"));
+                TestApp.Do("answer OK");
+
+                Assert.Equal(1, TestApp.Scalar<int>("iTechRegion.db3", "select UpdateFlag from ModelCheck where Key1 = 'WLA-100'"));
+                Assert.Equal("2024/04/01 09:00:00", RegionDate("ModelCheck"));
+            }
+            finally
+            {
+                Globals.TableDataUpdateModelNecessary = false;
+                Load("content");
+            }
+        }
+
+        [Fact]
+        public void RemovingAModelOfATypeNeverDownloadedCompletesTheUpdate()
+        {
+            FirstDownload("JP");
+            try
+            {
+                PutModelCheck("JP", "3\tWSA100\tWOA100\tA100\t1\t2025/01/15 10:00:00\r\n");
+                TestApp.Do("tab 1", "tap btnUpdate", "answer OK", "answer OK");
+
+                Assert.Equal("2025/01/15 10:00:00", RegionDate("ModelCheck"));
+                Assert.Equal(0, TestApp.Scalar<int>("iTechRegion.db3", "select DeleteFlag from ModelCheck where Key1 = 'WSA100'"));
+            }
+            finally
+            {
+                Globals.TableDataUpdateModelNecessary = false;
+                Globals.S3Client.DeleteObjectAsync("cdn.mt-content.example", "JP/v1/ModelCheck.tsv").Wait();
                 Load("content");
             }
         }
