@@ -22,12 +22,10 @@ namespace MobileTechnician
     public string State { get; set; }
 
     /// <summary>国地域(表示用)</summary>
-    [Unique]
     [Column("DisplayState")]
     public string DisplayState { get; set; }
 
     /// <summary>URL先</summary>
-    [Unique]
     [Column("Url")]
     public string Url { get; set; }
   }
@@ -116,8 +114,6 @@ namespace MobileTechnician
           await DeleteItem(item);
           using (var db = await Globals.DBConn.ConnectionRegion())
           {
-            // DisplayState and Url are both unique, so a second state row reusing either value
-            // makes this insert throw.
             result = db.Insert(item);
           }
         }

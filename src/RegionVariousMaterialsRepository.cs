@@ -33,11 +33,6 @@ namespace MobileTechnician
             get;
             set;
         }
-        /// <summary>
-        /// MaterialName has a unique constraint, so inserting a second key with a name already in
-        /// use fails the insert.
-        /// </summary>
-        [Unique]
         [Column("MaterialName")]
         public string MaterialName
         {

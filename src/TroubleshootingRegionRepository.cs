@@ -38,7 +38,6 @@ namespace MobileTechnician
         /// <summary>
         /// 並び順
         /// </summary>
-        [Unique]
         [Column("SortNo")]
         public int SortNo
         {
@@ -209,8 +208,8 @@ namespace MobileTechnician
         {
             try
             {
-                // Each non-empty line needs four tab-separated fields with an int SortNo; a
-                // repeated SortNo fails on insert and stops the import.
+                // Each non-empty line needs four tab-separated fields with an int SortNo; each
+                // language has its own SortNo order.
                 string[] csvLines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.None);
                 foreach (var csvLine in csvLines)
                 {

@@ -28,7 +28,6 @@ namespace MobileTechnician
     public int SortOrder { get; set; }
 
     /// <summary>資料名</summary>
-    [Unique]
     [Column("MaterialName")]
     public string MaterialName { get; set; }
   }
@@ -116,8 +115,6 @@ namespace MobileTechnician
           await DeleteItem(item);
           using (var db = await Globals.DBConn.ConnectionCommon())
           {
-            // MaterialName is unique across the table, so the insert throws when another key
-            // already uses the same name.
             result = db.Insert(item);
           }
         }

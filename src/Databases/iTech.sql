@@ -20,7 +20,7 @@ CREATE TABLE "AdminArea" (
 CREATE TABLE "TroubleshootingRegion" (
   "RegionID" varchar NOT NULL,
   "LanguageCode" varchar NOT NULL,
-  "SortNo" integer UNIQUE,
+  "SortNo" integer,
   "RegionName" varchar,
   PRIMARY KEY ("RegionID", "LanguageCode")
 );
@@ -102,7 +102,7 @@ CREATE TABLE "VariousMaterials" (
   "PdfFileName" varchar NOT NULL,
   "LanguageCode" varchar NOT NULL,
   "SortOrder" integer,
-  "MaterialName" varchar UNIQUE,
+  "MaterialName" varchar,
   PRIMARY KEY ("PdfFileName", "LanguageCode")
 );
 

@@ -27,8 +27,8 @@ CREATE TABLE ModelVrf (VrfID TEXT NOT NULL, TSID TEXT NOT NULL, VrfCategoryID TE
 CREATE TABLE "AdUrl" (
   "CountryCode" varchar NOT NULL,
   "State" varchar NOT NULL,
-  "DisplayState" varchar UNIQUE,
-  "Url" varchar UNIQUE,
+  "DisplayState" varchar,
+  "Url" varchar,
   PRIMARY KEY ("CountryCode", "State")
 );
 
@@ -57,7 +57,7 @@ CREATE TABLE "RegionVariousMaterials" (
   "PdfFileName" varchar NOT NULL,
   "LanguageCode" varchar NOT NULL,
   "SortOrder" integer,
-  "MaterialName" varchar UNIQUE,
+  "MaterialName" varchar,
   PRIMARY KEY ("PdfFileName", "LanguageCode")
 );
 

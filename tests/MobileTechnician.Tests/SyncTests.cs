@@ -53,6 +53,21 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task ImportsTakeRowsThatShareASortNumberANameOrAnEmptyUrl()
+        {
+            StartBlank();
+            await new TroubleshootingRegionRepository().InsertFromTsv("EU\ten\t1\tEurope\r\nEU\tde\t1\tEuropa\r\n");
+            await new VariousMaterialsRepository().InsertFromTsv("VM_A\ten\t1\tF-Gas\r\nVM_A\tde\t1\tF-Gas\r\n");
+            await new RegionVariousMaterialsRepository().InsertFromTsv("RVM_A\ten\t1\tF-Gas\r\nRVM_A\tde\t1\tF-Gas\r\n");
+            await new AdUrlRepository().InsertFromTsv("BE\tLI\tLimburg\t\r\nNL\tLI\tLimburg\t\r\n");
+
+            Assert.Equal(2, TestApp.Scalar<int>("iTech.db3", "select count(*) from TroubleshootingRegion"));
+            Assert.Equal(2, TestApp.Scalar<int>("iTech.db3", "select count(*) from VariousMaterials"));
+            Assert.Equal(2, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from RegionVariousMaterials"));
+            Assert.Equal(2, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from AdUrl"));
+        }
+
+        [Fact]
         public async Task DeletingAnAtwPairKeepsThePairsThatShareOneOfItsModels()
         {
             StartBlank();
