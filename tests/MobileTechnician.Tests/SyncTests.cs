@@ -33,6 +33,67 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public async Task AnImportWithABadLineKeepsTheTablesOldRows()
+        {
+            StartBlank();
+            var imports = new (string Db, string Table, Func<string, Task> Import, string Line)[]
+            {
+                ("iTech.db3", "ErrorName", new ErrorNameRepository().InsertFromTsvWithTransaction, "E1\ten\tFan"),
+                ("iTech.db3", "ErrorNameOther", new ErrorNameOtherRepository().InsertFromTsvWithTransaction, "1\tE1\ten\tFan"),
+                ("iTech.db3", "ProductMaterials", new ProductMaterialsRepository().InsertFromTsvWithTransaction, "0\t0\tA1\ta.pdf\ten\t1\tManual"),
+                ("iTechRegion.db3", "RegionProductMaterials", new RegionProductMaterialsRepository().InsertFromTsvWithTransaction, "0\t0\tA1\ta.pdf\ten\t1\tManual"),
+                ("iTechRegion.db3", "VrfOutdoor", new VrfOutdoorRepository().InsertFromTsvWithTransaction, "EUV-112A\tV1"),
+            };
+            foreach (var (db, table, import, line) in imports)
+            {
+                await import(line + "\r\n");
+                await Assert.ThrowsAnyAsync<Exception>(() => import(line + "\r\nshort\r\n"));
+                Assert.Equal(1, TestApp.Scalar<int>(db, "select count(*) from " + table));
+            }
+        }
+
+        [Fact]
+        public async Task ImportsTakeRowsThatShareASortNumberANameOrAnEmptyUrl()
+        {
+            StartBlank();
+            await new TroubleshootingRegionRepository().InsertFromTsv("EU\ten\t1\tEurope\r\nEU\tde\t1\tEuropa\r\n");
+            await new VariousMaterialsRepository().InsertFromTsv("VM_A\ten\t1\tF-Gas\r\nVM_A\tde\t1\tF-Gas\r\n");
+            await new RegionVariousMaterialsRepository().InsertFromTsv("RVM_A\ten\t1\tF-Gas\r\nRVM_A\tde\t1\tF-Gas\r\n");
+            await new AdUrlRepository().InsertFromTsv("BE\tLI\tLimburg\t\r\nNL\tLI\tLimburg\t\r\n");
+
+            Assert.Equal(2, TestApp.Scalar<int>("iTech.db3", "select count(*) from TroubleshootingRegion"));
+            Assert.Equal(2, TestApp.Scalar<int>("iTech.db3", "select count(*) from VariousMaterials"));
+            Assert.Equal(2, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from RegionVariousMaterials"));
+            Assert.Equal(2, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from AdUrl"));
+        }
+
+        [Fact]
+        public async Task DeletingAnAtwPairKeepsThePairsThatShareOneOfItsModels()
+        {
+            StartBlank();
+            var repository = new ModelAtwRepository();
+            await repository.InsertFromTsv("WSA100\tWOA100\t0\tA100\r\nWSA100\tWOA160\t0\tA100\r\nWSA160\tWOA100\t0\tA100\r\n");
+
+            Assert.Equal(1, await repository.DeleteItem(new ModelAtwItem { ModelName = "WSA100", OutdoorModelName = "WOA100" }));
+            Assert.Equal(2, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from ModelAtw"));
+        }
+
+        [Fact]
+        public async Task NoticesAreMarkedReadBesideAnAllOsNoticeOfTheSameDate()
+        {
+            StartBlank();
+            var notices = "0\ten\t2024/05/01 09:00:00\t1\tFor all\ta\r\n2\ten\t2024/05/01 09:00:00\t1\tFor Android\tb\r\n";
+            await new InformationRepository().InsertFromTsv(notices);
+            await new RegionInformationRepository().InsertFromTsv(notices);
+
+            await new InformationRepository().SetAlreadyRead();
+            await new RegionInformationRepository().SetAlreadyRead();
+
+            Assert.Equal(0, TestApp.Scalar<int>("iTech.db3", "select count(*) from Information where UpdateFlag != 0"));
+            Assert.Equal(0, TestApp.Scalar<int>("iTechRegion.db3", "select count(*) from RegionInformation where UpdateFlag != 0"));
+        }
+
+        [Fact]
         public async Task DbCheckFindsANewerTableAndTheUpdateLoadsIt()
         {
             StartBlank();
