@@ -19,13 +19,9 @@ namespace MobileTechnician
         public Globals.UnitTemperature TemperatureUnit { get; set; }
         [Column("Temperature"), PrimaryKey]
         public int Temperature { get; set; }
-        /// <summary>
-        /// Unique here means no two rows across the whole table may share a liquid pressure, and
-        /// likewise for gas pressure, so an insert repeating one fails.
-        /// </summary>
-        [Column("LiquidPressure"), Unique]
+        [Column("LiquidPressure")]
         public int LiquidPressure { get; set; }
-        [Column("GasPressure"), Unique]
+        [Column("GasPressure")]
         public int GasPressure { get; set; }
     }
 
