@@ -147,6 +147,11 @@ namespace MobileTechnician
                                     Tag           = item.OutdoorModelName,
                                     TitleFontSize = Globals.LabelFontSizeMedium
                                 });
+
+                                if (item.OutdoorModelName == _selectmodel)
+                                {
+                                    select = items.Count - 1;
+                                }
                             }
 
                             // This map from outdoor model name to paired model name is filled
@@ -155,10 +160,6 @@ namespace MobileTechnician
                             if (!oldModelDictionary.ContainsKey(item.OutdoorModelName))
                             {
                                 oldModelDictionary.Add(item.OutdoorModelName, item.ModelName);
-                            }
-                            if (item.OutdoorModelName == _selectmodel && item.OutdoorModelName.ToUpper().StartsWith(inputModel))
-                            {
-                                select = items.Count - 1;
                             }
                         }
 
@@ -227,15 +228,16 @@ namespace MobileTechnician
                                     Tag           = item.OutdoorModelName,
                                     TitleFontSize = Globals.LabelFontSizeMedium
                                 });
+
+                                if (item.OutdoorModelName == _selectmodel)
+                                {
+                                    select = items.Count - 1;
+                                }
                             }
 
                             if (!oldModelDictionary.ContainsKey(item.OutdoorModelName))
                             {
                                 oldModelDictionary.Add(item.OutdoorModelName, item.ModelName);
-                            }
-                            if (item.OutdoorModelName == _selectmodel && item.OutdoorModelName.ToUpper().StartsWith(inputModel))
-                            {
-                                select = items.Count - 1;
                             }
                         }
                     }
