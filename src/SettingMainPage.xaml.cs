@@ -636,6 +636,11 @@ namespace MobileTechnician
                     return;
                 }
 
+                // The copy is complete, so the new storage is used even if deleting the source fails below.
+                Globals.UseExternalStorage = newExternalStrage;
+                Application.Current.Properties[Globals.Prop_UseExternalStorage] = Globals.UseExternalStorage;
+                await Application.Current.SavePropertiesAsync();
+
                 masterPage.ShowSpinnerProgressDialog(true, AppResources.Changing_Saved_Folder + Globals.ReturnChar[0] +
                                                            AppResources.Data_Deleting);
                 try
@@ -667,20 +672,12 @@ namespace MobileTechnician
                 catch (System.Exception)
                 {
                     // ダウンロードフォルダー削除できない
-                    // The copy is complete while the source is partly deleted, so the new storage is used.
-                    Globals.UseExternalStorage = newExternalStrage;
-                    Application.Current.Properties[Globals.Prop_UseExternalStorage] = Globals.UseExternalStorage;
-                    await Application.Current.SavePropertiesAsync();
                     masterPage.ShowSpinnerProgressDialog(false, "");
                     await DisplayAlert("", AppResources.Move_Data_Faild, AppResources.OK);
                     return;
                 }
 
                 // 正常終了
-                Globals.UseExternalStorage = newExternalStrage;
-                Application.Current.Properties[Globals.Prop_UseExternalStorage] = Globals.UseExternalStorage;
-                await Application.Current.SavePropertiesAsync();
-
                 if (Globals.UseExternalStorage == true)
                 {
                     scUseExternalStrage.SelectedIndex = 1;
