@@ -266,8 +266,7 @@ namespace MobileTechnician.Tests
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var writer = new StreamWriter(archive.CreateEntry("../outside.pdf").Open()))
                 writer.Write("%PDF-1.4");
-            zip.Position = 0;
-            Globals.S3Client.PutObjectAsync(new PutObjectRequest { BucketName = "cdn.mt-content.example", Key = "EU/InitialData/EU_VRF.zip", InputStream = zip, CannedACL = S3CannedACL.PublicRead }).Wait();
+            Put("EU/InitialData/EU_VRF.zip", zip.ToArray());
             string screen;
             try
             {
