@@ -9,19 +9,19 @@ namespace MobileTechnician {
 		///<summary>
 		/// 製品形式(PK)
 		/// </summary>
-		[PrimaryKey, Column("ProductType")]
+		[Indexed(Name = "ModelCheckKey", Order = 1, Unique = true), Column("ProductType")]
 		public Globals.ProductType ProductType { get; set; }
 
 		///<summary>
 		/// キー1 ME：管理番号 ME：ページNo LE：日付
 		/// </summary>
-		[PrimaryKey, Column("Key1")]
+		[Indexed(Name = "ModelCheckKey", Order = 2, Unique = true), Column("Key1")]
 		public string Key1 { get; set; }
 
 		///<summary>
 		/// キー2 ME：TSID LE：機種名
 		/// </summary>
-		[PrimaryKey, Column("Key2")]
+		[Indexed(Name = "ModelCheckKey", Order = 3, Unique = true), Column("Key2")]
 		public string Key2 { get; set; }
 
 		///<summary>

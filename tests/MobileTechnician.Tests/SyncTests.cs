@@ -79,6 +79,18 @@ namespace MobileTechnician.Tests
         }
 
         [Fact]
+        public void TheModelCheckTableMadeFromItsClassIsKeyedOnTheTypeAndBothKeys()
+        {
+            using (var conn = new SQLite.SQLiteConnection(Path.GetTempFileName()))
+            {
+                conn.CreateTable<ModelCheckItem>();
+                conn.Insert(new ModelCheckItem { ProductType = Globals.ProductType.ATW, Key1 = "WSA100", Key2 = "WOA100" });
+                conn.Insert(new ModelCheckItem { ProductType = Globals.ProductType.ATW, Key1 = "WSA100", Key2 = "WOA160" });
+                Assert.Throws<SQLite.SQLiteException>(() => conn.Insert(new ModelCheckItem { ProductType = Globals.ProductType.ATW, Key1 = "WSA100", Key2 = "WOA100" }));
+            }
+        }
+
+        [Fact]
         public async Task NoticesAreMarkedReadBesideAnAllOsNoticeOfTheSameDate()
         {
             StartBlank();
