@@ -85,5 +85,10 @@ namespace MobileTechnician.Tests
         /// <summary>A file of the server stand-in's content tree.</summary>
         public static string Content(string path) =>
             File.ReadAllText(Path.Combine(Repo, "stubs", "Server", "content", "cdn.mt-content.example", path));
+
+        /// <summary>Puts one object over the server stand-in's content (UpdateTests' Load("content") puts the tree back).</summary>
+        public static void Put(string key, byte[] body) =>
+            Globals.S3Client.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = "cdn.mt-content.example", Key = key,
+                InputStream = new MemoryStream(body), CannedACL = Amazon.S3.S3CannedACL.PublicRead }).Wait();
     }
 }

@@ -271,8 +271,7 @@ namespace MobileTechnician.Tests
             }
             finally
             {
-                Globals.S3Client.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = "cdn.mt-content.example", Key = "EU/v1/AdUrl.tsv",
-                    ContentBody = TestApp.Content("EU/v1/AdUrl.tsv"), CannedACL = Amazon.S3.S3CannedACL.PublicRead }).Wait();
+                TestApp.Put("EU/v1/AdUrl.tsv", System.Text.Encoding.UTF8.GetBytes(TestApp.Content("EU/v1/AdUrl.tsv")));
                 Globals.AppException.ExCode = Globals.ExceptionCode.None;
             }
         }

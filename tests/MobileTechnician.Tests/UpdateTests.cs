@@ -6,8 +6,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using Amazon.S3;
-using Amazon.S3.Model;
 using Xamarin.Forms;
 using Xunit;
 using R = MobileTechnician.Resx.AppResources;
@@ -129,16 +127,12 @@ namespace MobileTechnician.Tests
             }
         }
 
-        // Puts one object over the server stand-in's content (Load("content") puts the tree back).
-        static void Put(string key, byte[] body) =>
-            Globals.S3Client.PutObjectAsync(new PutObjectRequest { BucketName = "cdn.mt-content.example", Key = key, InputStream = new MemoryStream(body), CannedACL = S3CannedACL.PublicRead }).Wait();
-
         // A newer model list for the region: its RegionDBCheck names ModelCheck with a 2025 date.
         static void PutModelCheck(string region, string modelCheck)
         {
             var check = Regex.Replace(TestApp.Content(region + "/v1/RegionDBCheck.tsv"), "ModelCheck\t.*\r\n", "");
-            Put(region + "/v1/RegionDBCheck.tsv", System.Text.Encoding.UTF8.GetBytes(check + "ModelCheck\t2025/01/15 10:00:00\r\n"));
-            Put(region + "/v1/ModelCheck.tsv", System.Text.Encoding.UTF8.GetBytes(modelCheck));
+            TestApp.Put(region + "/v1/RegionDBCheck.tsv", System.Text.Encoding.UTF8.GetBytes(check + "ModelCheck\t2025/01/15 10:00:00\r\n"));
+            TestApp.Put(region + "/v1/ModelCheck.tsv", System.Text.Encoding.UTF8.GetBytes(modelCheck));
         }
 
         [Fact]
@@ -151,7 +145,7 @@ namespace MobileTechnician.Tests
                 writer.Write("%PDF-1.4");
             try
             {
-                Put("EU/v1/ModelData/WirelessLan/W100.zip", zip.ToArray());
+                TestApp.Put("EU/v1/ModelData/WirelessLan/W100.zip", zip.ToArray());
                 PutModelCheck("EU", "2\tWLA-100\t\tW100\t0\t2025/01/15 10:00:00\r\n");
                 Assert.Contains(R.Failed_Download, TestApp.Do("tab 1", "tap btnUpdate", "answer OK"));
                 TestApp.Do("answer OK");
@@ -266,7 +260,7 @@ namespace MobileTechnician.Tests
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var writer = new StreamWriter(archive.CreateEntry("../outside.pdf").Open()))
                 writer.Write("%PDF-1.4");
-            Put("EU/InitialData/EU_VRF.zip", zip.ToArray());
+            TestApp.Put("EU/InitialData/EU_VRF.zip", zip.ToArray());
             string screen;
             try
             {
