@@ -1,5 +1,5 @@
 // Stands in for the Android device code: the DependencyService implementations of the device interfaces src/
-// calls (xterm.read.cs). Their inputs come from environment variables and files; what a phone would send, dial
+// calls (EnumsAndInterfaces.cs). Their inputs come from environment variables and files; what a phone would send, dial
 // or open is printed through Host.Log.
 using System;
 using System.Collections.Generic;
