@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MobileTechnician.Tests
 {
-    /// <summary>Tab 3 (product documents), the various materials of tab 2 and tab 5 (information) (issue 9).</summary>
+    /// <summary>Tab 3 (product documents), the various materials of tab 2 and tab 5 (information).</summary>
     public class DocumentsTests : TabTests
     {
         static int Unread(string db, string table) => TestApp.Scalar<int>(db, "select count(*) from " + table + " where UpdateFlag <> 0");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MobileTechnician.Tests
 {
-    /// <summary>The user registration page, opened from the licence page's Register button (issue 4).</summary>
+    /// <summary>The user registration page, opened from the licence page's Register button.</summary>
     public class RegistrationTests
     {
         static void OpenFromTheLicencePage()

@@ -8,7 +8,7 @@ namespace MobileTechnician.Tests
 {
     /// <summary>
     /// The tabs behind the licence check, from a new phone whose licence page the test closes: the test itself marks the phone authenticated for EU with the minors confirmation given, counts the
-    /// initial data (issue 7's) as downloaded, and loads the tables with the update button. Dispose puts back what the
+    /// initial data as downloaded, and loads the tables with the update button. Dispose puts back what the
     /// jobs change.
     /// </summary>
     public abstract class TabTests : IDisposable
@@ -53,7 +53,7 @@ namespace MobileTechnician.Tests
         }
     }
 
-    /// <summary>Tab 4, Settings, and the advertisement (issue 9).</summary>
+    /// <summary>Tab 4, Settings, and the advertisement.</summary>
     public class SettingsTests : TabTests
     {
         // The index of a country in the settings' and the registration's country pickers (after their first item).

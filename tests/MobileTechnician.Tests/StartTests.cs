@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MobileTechnician.Tests
 {
-    /// <summary>The start: App, MainPage, the licence page and the start-error page (issue 6).</summary>
+    /// <summary>The start: App, MainPage, the licence page and the start-error page.</summary>
     public class StartTests
     {
         static int Count(string db, string table) => TestApp.Scalar<int>(db, "select count(*) from " + table);

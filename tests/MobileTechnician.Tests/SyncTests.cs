@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MobileTechnician.Tests
 {
-    /// <summary>The download and upload paths against the server stand-in (issue 3), and a TSV import (issue 2).</summary>
+    /// <summary>The download and upload paths against the server stand-in, and a TSV import.</summary>
     public class SyncTests
     {
         static void StartBlank()

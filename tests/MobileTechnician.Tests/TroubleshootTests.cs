@@ -9,7 +9,7 @@ using Xunit;
 namespace MobileTechnician.Tests
 {
     /// <summary>
-    /// The Troubleshooting tab's lookups, from its menu to the PDF view (issue 8), on the EU content that the tab's
+    /// The Troubleshooting tab's lookups, from its menu to the PDF view, on the EU content that the tab's
     /// Update button downloads from the server stand-in once for the class.
     /// </summary>
     public sealed class TroubleshootTests : IClassFixture<TroubleshootTests.Downloaded>, IDisposable

@@ -12,7 +12,7 @@ using R = MobileTechnician.Resx.AppResources;
 
 namespace MobileTechnician.Tests
 {
-    /// <summary>The data update: first download, the Update button, the area change in Settings, usage logs (issue 7).</summary>
+    /// <summary>The data update: first download, the Update button, the area change in Settings, usage logs.</summary>
     public class UpdateTests : IDisposable
     {
         const string User = "ID20240101000000001";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MobileTechnician.Tests
 {
-    /// <summary>The Utility tab (issue 5): each tool opened from UtilityMainPage, on data loaded by the tables' TSV import.</summary>
+    /// <summary>The Utility tab: each tool opened from UtilityMainPage, on data loaded by the tables' TSV import.</summary>
     public class UtilityTests : IDisposable
     {
         readonly Globals.UnitPressure pressureUnit = Globals.UsePressureUnit;
