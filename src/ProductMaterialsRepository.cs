@@ -96,9 +96,8 @@ namespace MobileTechnician
             {
                 using (var conn = await Globals.DBConn.ConnectionCommon())
                 {
-                    List<ProductMaterialsItem> list1 = conn.Table<ProductMaterialsItem>().ToList();
-                    List<IGrouping<Globals.ProductType, Globals.UnitType>> list2 = list1.GroupBy(x => x.ProductID, x => x.UnitTypeID).ToList();
-                    return list2;
+                    List<IGrouping<Globals.ProductType, Globals.UnitType>> list = conn.Table<ProductMaterialsItem>().ToList().GroupBy(x => x.ProductID, x => x.UnitTypeID).ToList();
+                    return list;
                 }
             }
             catch (Exception ex)
@@ -116,9 +115,8 @@ namespace MobileTechnician
             {
                 using (var conn = await Globals.DBConn.ConnectionCommon())
                 {
-                    List<ProductMaterialsItem> list1 = conn.Table<ProductMaterialsItem>().Where(m => m.ProductID == productID && m.UnitTypeID == unitTypeID).OrderBy(m => m.ModelName).ToList();
-                    List<string> list2 = list1.GroupBy(x => x.ModelName).Select(x => x.Key).ToList();
-                    return list2;
+                    List<string> list = conn.Table<ProductMaterialsItem>().Where(m => m.ProductID == productID && m.UnitTypeID == unitTypeID).OrderBy(m => m.ModelName).ToList().GroupBy(x => x.ModelName).Select(x => x.Key).ToList();
+                    return list;
                 }
             }
             catch (Exception ex)
