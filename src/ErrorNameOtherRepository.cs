@@ -86,7 +86,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<ErrorNameOtherItem>)await GetItem(item.ErrorType, item.ErrorCode, item.LanguageCode)).Count() == 0)
+                if ((await GetItem(item.ErrorType, item.ErrorCode, item.LanguageCode)).Count() == 0)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
@@ -118,7 +118,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<ErrorNameOtherItem>)await GetItem(item.ErrorType, item.ErrorCode, item.LanguageCode)).Count() == 1)
+                if ((await GetItem(item.ErrorType, item.ErrorCode, item.LanguageCode)).Count() == 1)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {

@@ -135,7 +135,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<ProductMaterialsItem>)await GetItem(item.ProductID, item.UnitTypeID, item.ModelName, item.PdfFileName, item.LanguageCode)).Count() == 0)
+                if ((await GetItem(item.ProductID, item.UnitTypeID, item.ModelName, item.PdfFileName, item.LanguageCode)).Count() == 0)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
@@ -168,7 +168,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<ProductMaterialsItem>)await GetItem(item.ProductID, item.UnitTypeID, item.ModelName, item.PdfFileName, item.LanguageCode)).Count() == 1)
+                if ((await GetItem(item.ProductID, item.UnitTypeID, item.ModelName, item.PdfFileName, item.LanguageCode)).Count() == 1)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
