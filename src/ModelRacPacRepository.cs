@@ -33,11 +33,11 @@ namespace MobileTechnician
         /// </summary>
         public static string GetIndoorModelTypeName(int indoorModelTypeID)
         {
-            if (indoorModelTypeID == 0) return Resx.AppResources.WallMounted;
-            if (indoorModelTypeID == 1) return Resx.AppResources.Cassette;
-            if (indoorModelTypeID == 2) return Resx.AppResources.FloorCeiling;
-            if (indoorModelTypeID == 3) return Resx.AppResources.Duct;
-            if (indoorModelTypeID == 4) return Resx.AppResources.Floor;
+            if (indoorModelTypeID == (int)IndoorModelType.WallMounted) return Resx.AppResources.WallMounted;
+            if (indoorModelTypeID == (int)IndoorModelType.Cassette) return Resx.AppResources.Cassette;
+            if (indoorModelTypeID == (int)IndoorModelType.FloorCeiling) return Resx.AppResources.FloorCeiling;
+            if (indoorModelTypeID == (int)IndoorModelType.Duct) return Resx.AppResources.Duct;
+            if (indoorModelTypeID == (int)IndoorModelType.Floor) return Resx.AppResources.Floor;
             return Resx.AppResources.UnknownIndoorModelType;
         }
         #endregion
