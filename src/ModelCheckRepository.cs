@@ -110,7 +110,7 @@ namespace MobileTechnician
         /// <returns></returns>
         public async Task<int> SaveItem(ModelCheckItem item)
         {
-            int num = 0;
+            int result = 0;
             try
             {
                 // SaveItem works as an upsert keyed on ProductType, Key1 and Key2: any existing
@@ -123,7 +123,7 @@ namespace MobileTechnician
 
                     using (var connection = await Globals.DBConn.ConnectionRegion())
                     {
-                        num = connection.Insert(item);
+                        result = connection.Insert(item);
                     }
                 }
                 else
@@ -131,10 +131,10 @@ namespace MobileTechnician
                     //insert
                     using (var connection = await Globals.DBConn.ConnectionRegion())
                     {
-                        num = connection.Insert(item);
+                        result = connection.Insert(item);
                     }
                 }
-                return num;
+                return result;
             }
             catch (Exception ex)
             {
