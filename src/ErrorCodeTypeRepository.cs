@@ -153,12 +153,12 @@ namespace MobileTechnician
 				// Lines are saved one at a time, unlike the single AdminArea batch, so a bad line
 				// leaves earlier lines saved. Each line needs five tab fields, and the first four
 				// must parse as integers.
-				foreach (var leaf in strs)
+				foreach (var line in strs)
 				{
-                    if (!string.IsNullOrEmpty(leaf))
+                    if (!string.IsNullOrEmpty(line))
                     {
                         //タブ文字で分割
-                        var fields = leaf.Split(Globals.TabChar);
+                        var fields = line.Split(Globals.TabChar);
 
                         //格納
                         var saveItem = new ErrorCodeTypeItem
