@@ -67,13 +67,13 @@ namespace MobileTechnician
 					await DisplayAlert("", strError, Resx.AppResources.OK);
 					// The list is re-enabled on the error path too; returning early without this
 					// call would leave it disabled for good.
-					D03_PdfView_aisyou();
+					DelayListViewEnable();
 					return;
 				}
 
 				await Navigation.PushModalAsync(new NavigationPage(pvPage) { BarBackgroundColor = Color.Black, BarTextColor = Color.White });
 				
-				D03_PdfView_aisyou();
+				DelayListViewEnable();
 
 			};
 
@@ -142,7 +142,7 @@ namespace MobileTechnician
 
 		}
 
-		private async void D03_PdfView_aisyou()
+		private async void DelayListViewEnable()
 		{
 			// The list is re-enabled half a second after the tap is handled, which keeps rapid
 			// repeat taps from landing.
