@@ -86,11 +86,11 @@ namespace MobileTechnician
 				await Navigation.PopAsync();
                 // The button is re-enabled 500 ms after the pop, which blocks repeated taps during
                 // navigation.
-                freeSleep();
+                DelayBtnGraphEnable();
 			};
 		}
 
-        private async void freeSleep() {
+        private async void DelayBtnGraphEnable() {
             await Task.Delay(500);
             btnGraph.IsEnabled = true;
         }

@@ -95,7 +95,7 @@ namespace MobileTechnician
               wifiInfo.Stop();
               this._pageIsActive = false;  // ページはディアクティブになった
               await Navigation.PushAsync(new WifiAnalyzerListPage());
-              cbb();
+              DelayBtnListEnable();
           };
         }
 
@@ -533,7 +533,7 @@ namespace MobileTechnician
         /// <summary>
         /// Re-enables the list button half a second after returning from the list page.
         /// </summary>
-        private async void cbb()
+        private async void DelayBtnListEnable()
         {
             await Task.Delay(500);
             btnList.IsEnabled = true;
