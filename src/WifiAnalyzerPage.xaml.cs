@@ -40,11 +40,11 @@ namespace MobileTechnician
             try
             {
                 #region 描画領域サイズ計算
-                var screenHeight = DependencyService.Get<IScreenSize>();
+                var screenSize = DependencyService.Get<IScreenSize>();
                 // Sixty units are taken off the reported height, which leaves room for the header
                 // row and the separators above the canvas.
-                WifiAnalyzerPage._screenHeight = screenHeight.GetHeight() - 60;
-                WifiAnalyzerPage._screenWidth = screenHeight.GetWidth();
+                WifiAnalyzerPage._screenHeight = screenSize.GetHeight() - 60;
+                WifiAnalyzerPage._screenWidth = screenSize.GetWidth();
                 this._pd24 = new PointingData24();
                 #endregion
 
