@@ -77,7 +77,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<IEC60335_2_40_Item>)await GetItem(item.Edition)).Count() == 0)
+                if ((await GetItem(item.Edition)).Count() == 0)
                 {
                     using (var conn = await Globals.DBConn.ConnectionRegion())
                     {
@@ -109,7 +109,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<IEC60335_2_40_Item>)await GetItem(item.Edition)).Count() == 1)
+                if ((await GetItem(item.Edition)).Count() == 1)
                 {
                     using (var conn = await Globals.DBConn.ConnectionRegion())
                     {
