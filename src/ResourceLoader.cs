@@ -24,8 +24,8 @@ namespace MobileTechnician
             }
             try
             {
-                var tem = Names.First(x => x.EndsWith(resourceName, StringComparison.OrdinalIgnoreCase));
-                return Assembly.GetManifestResourceStream(tem);
+                var manifestName = Names.First(x => x.EndsWith(resourceName, StringComparison.OrdinalIgnoreCase));
+                return Assembly.GetManifestResourceStream(manifestName);
             }
             catch
             {
