@@ -162,11 +162,10 @@ namespace MobileTechnician
                 foreach (var productGroup in normalProductList)
                 {
                     var productTypeId = productGroup.Key;
-                    foreach (var unitGroup in productGroup)
+                    foreach (var unitTypeId in productGroup)
                     {
                         // Each element of a product group is a unit type; the bool value only
                         // marks that the pair exists.
-                        var unitTypeId = unitGroup;
                         SortedDictionary<Globals.UnitType, bool> buffDictionary;
                         if (mergeProductList.ContainsKey(productTypeId))
                         {
@@ -190,9 +189,8 @@ namespace MobileTechnician
                 foreach (var productGroup in regionProductList)
                 {
                     var productTypeId = productGroup.Key;
-                    foreach (var unitGroup in productGroup)
+                    foreach (var unitTypeId in productGroup)
                     {
-                        var unitTypeId = unitGroup;
                         SortedDictionary<Globals.UnitType, bool> buffDictionary;
                         if (mergeProductList.ContainsKey(productTypeId))
                         {
