@@ -122,8 +122,8 @@ namespace MobileTechnician
 			}
 
 			RegionVariousMaterialsRepository rvmr = new RegionVariousMaterialsRepository();
-			List<RegionVariousMaterialsItem> dataList2 = await rvmr.GetItems(useLanguageCode);
-			foreach (RegionVariousMaterialsItem rvmItem in dataList2)
+			List<RegionVariousMaterialsItem> regionDataList = await rvmr.GetItems(useLanguageCode);
+			foreach (RegionVariousMaterialsItem rvmItem in regionDataList)
 			{
 
 				listItems.Add(new CustomCellData()
