@@ -191,54 +191,54 @@ namespace MobileTechnician
             {
                 if (selectValue == SELECT_PRESSURE.Pressure)
                 {
-                    double workD;
+                    double pressure;
 
                     // Rounds the entry to the precision of the current unit and parses it back, so
                     // the conversion uses exactly the value shown. For example, 1.2345 bar becomes
                     // 1.23 bar before it is converted.
-                    double.TryParse(pressureEntry.Text, NumberStyles.Any, Globals.BaseCulture.NumberFormat, out workD);
-                    pressureEntry.Text = GetPressureText(workD);
+                    double.TryParse(pressureEntry.Text, NumberStyles.Any, Globals.BaseCulture.NumberFormat, out pressure);
+                    pressureEntry.Text = GetPressureText(pressure);
 
-                    workD = double.Parse(pressureEntry.Text, Globals.BaseCulture.NumberFormat);
-                    double workD2 = Globals.ExchangePressureUseUnitToMpa(Globals.UsePressureUnit, workD);
-                    double workD3;
+                    pressure = double.Parse(pressureEntry.Text, Globals.BaseCulture.NumberFormat);
+                    double pressureMpa = Globals.ExchangePressureUseUnitToMpa(Globals.UsePressureUnit, pressure);
+                    double voltage;
                     if (_tNo == PRESSURE_TYPE.DischargePressure)
                     {
                         // Discharge sensor: volts = 0.8 × MPa + 0.5, so 1.0 MPa gives 1.300 V and
                         // 0 MPa gives the 0.5 V offset.
-                        workD3 = 0.8 * workD2 + 0.5;
+                        voltage = 0.8 * pressureMpa + 0.5;
                     }
                     else // PRESSURE_TYPE.SuctionPressure
                     {
                         // Suction sensor: volts = 1.7647 × MPa + 0.5, so 1.0 MPa gives 2.2647,
                         // shown as 2.265 V.
-                        workD3 = 1.7647 * workD2 + 0.5;
+                        voltage = 1.7647 * pressureMpa + 0.5;
                     }
-                    voltageEntry.Text = GetVoltageText(workD3);
+                    voltageEntry.Text = GetVoltageText(voltage);
                 }
                 else if (selectValue == SELECT_PRESSURE.Voltage)
                 {
-                    double workD;
-                    double.TryParse(voltageEntry.Text, NumberStyles.Any, Globals.BaseCulture.NumberFormat, out workD);
-                    voltageEntry.Text = GetVoltageText(workD);
+                    double voltage;
+                    double.TryParse(voltageEntry.Text, NumberStyles.Any, Globals.BaseCulture.NumberFormat, out voltage);
+                    voltageEntry.Text = GetVoltageText(voltage);
 
-                    workD = double.Parse(voltageEntry.Text, Globals.BaseCulture.NumberFormat);
-                    double workD3;
+                    voltage = double.Parse(voltageEntry.Text, Globals.BaseCulture.NumberFormat);
+                    double pressureMpa;
 
                     if (_tNo == PRESSURE_TYPE.DischargePressure)
                     {
                         // Inverse of the discharge line: 1.300 V gives (1.3 − 0.5) / 0.8 = 1.0
                         // MPa. Below 0.5 V the pressure comes out negative.
-                        workD3 = (workD - 0.5) / 0.8;
+                        pressureMpa = (voltage - 0.5) / 0.8;
                     }
                     else // PRESSURE_TYPE.SuctionPressure
                     {
                         // Inverse of the suction line: 2.265 V gives about 1.0001 MPa, since the
                         // voltage was already rounded to three places.
-                        workD3 = (workD - 0.5) / 1.7647;
+                        pressureMpa = (voltage - 0.5) / 1.7647;
                     }
-                    double workD2 = Globals.ExchangePressureMpaToUseUnit(Globals.UsePressureUnit, workD3);
-                    pressureEntry.Text = GetPressureText(workD2);
+                    double pressure = Globals.ExchangePressureMpaToUseUnit(Globals.UsePressureUnit, pressureMpa);
+                    pressureEntry.Text = GetPressureText(pressure);
                 }
             }
             catch (System.Exception)
