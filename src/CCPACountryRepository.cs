@@ -83,7 +83,7 @@ namespace MobileTechnician
             {
                 // Each call opens its own connection, so the lookup, delete and insert are
                 // separate steps with no transaction around them.
-                if (((List<CCPACountryItem>)await GetItem(item.CountryCode, item.State)).Count() == 0)
+                if ((await GetItem(item.CountryCode, item.State)).Count() == 0)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
@@ -116,7 +116,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<CCPACountryItem>)await GetItem(item.CountryCode, item.State)).Count() == 1)
+                if ((await GetItem(item.CountryCode, item.State)).Count() == 1)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {

@@ -147,7 +147,7 @@ namespace MobileTechnician
 					{
 						string sql = "delete from " + TableName + " where TableName = ? ";
 						List<object> param = new List<object>();
-						param.Add((string)item.TableName);
+						param.Add(item.TableName);
 						result = conn.Execute(sql, param.ToArray());
 					}
 				}

@@ -93,7 +93,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<GDPRCountryItem>)await GetItem(item.CountryCode, item.State)).Count() == 0)
+                if ((await GetItem(item.CountryCode, item.State)).Count() == 0)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
@@ -125,7 +125,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<GDPRCountryItem>)await GetItem(item.CountryCode, item.State)).Count() == 1)
+                if ((await GetItem(item.CountryCode, item.State)).Count() == 1)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {

@@ -58,7 +58,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<GlobalUrlItem>)await GetItem(item.UrlName)).Count() == 0)
+                if ((await GetItem(item.UrlName)).Count() == 0)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
@@ -90,7 +90,7 @@ namespace MobileTechnician
             int result = 0;
             try
             {
-                if (((List<GlobalUrlItem>)await GetItem(item.UrlName)).Count() == 1)
+                if ((await GetItem(item.UrlName)).Count() == 1)
                 {
                     using (var conn = await Globals.DBConn.ConnectionCommon())
                     {
