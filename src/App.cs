@@ -637,7 +637,7 @@ namespace MobileTechnician
 
 				// Common schema version 4 is the current one; any other value, including 0 for a
 				// missing key, re-runs MakeDBCommon.
-				if (Globals.Use_Database_Version != 4)
+				if (Globals.Use_Database_Version != Globals.Application_Database_Version)
 				{
 					if (!await DBUtil.MakeDBCommon().ConfigureAwait(false))
 					{
@@ -683,7 +683,7 @@ namespace MobileTechnician
 				}
 
 				// Versions below 3 also get the model data update.
-				if (3 > Globals.Use_Database_Version_Region)
+				if (Globals.Region_Database_Version > Globals.Use_Database_Version_Region)
 				{
 					await DBUtil.UpdateVrfModelDbAsync();
 				}

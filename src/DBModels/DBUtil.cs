@@ -194,7 +194,7 @@ namespace MobileTechnician.DBModels
 
                 // The bundled common database is version 4; this must change whenever the bundled
                 // file does.
-                Globals.Use_Database_Version = 4;
+                Globals.Use_Database_Version = Globals.Application_Database_Version;
                 Application.Current.Properties[Globals.Prop_DatabaseVersion] = Globals.Use_Database_Version;
                 // Saved at once so the version survives the app being killed right after the copy.
                 await Application.Current.SavePropertiesAsync();
@@ -302,7 +302,7 @@ namespace MobileTechnician.DBModels
                 IEC60335_2_40_Repository outdoorRepository = new IEC60335_2_40_Repository();
                 await outdoorRepository.MakeTable().ConfigureAwait(false);
 
-                Globals.Use_Database_Version_Region = 3;
+                Globals.Use_Database_Version_Region = Globals.Region_Database_Version;
                 // Unlike MakeDBCommon, the properties are not saved here, so the version persists
                 // only when they are saved elsewhere.
                 Application.Current.Properties[Globals.Prop_DatabaseVersionRegion] = Globals.Use_Database_Version_Region;
@@ -327,7 +327,7 @@ namespace MobileTechnician.DBModels
                 await vrfModelRepository.UpdateTable().ConfigureAwait(false);
 
                 // Records the same region version 3 as CheckRegionDbVersionAsync.
-                Globals.Use_Database_Version_Region = 3;
+                Globals.Use_Database_Version_Region = Globals.Region_Database_Version;
                 Application.Current.Properties[Globals.Prop_DatabaseVersionRegion] = Globals.Use_Database_Version_Region;
 
                 return;
