@@ -354,9 +354,8 @@ namespace MobileTechnician
                         file = await masterFolder.GetFileAsync(masterFile);
                     }
                     //ファイルを開く
-                    var data = (await (file).ReadAllTextAsync());
+                    var saveddata = await file.ReadAllTextAsync();
                     // DB更新
-                    var saveddata = data;
                     // Most tables are emptied and then refilled. ErrorName, ErrorNameOther and
                     // ProductMaterials are not emptied here and go through
                     // InsertFromTsvWithTransaction instead.

@@ -165,8 +165,7 @@ namespace MobileTechnician
                 {
                     // Startは全て日付が入っているか？
                     // Endは全て日付が入っているか？
-                    var adData = data;
-                    adData.Status = await AdDisplayCheck(data);
+                    data.Status = await AdDisplayCheck(data);
                     UseAdData = data;
 
                     if (data.Status == XMLLoaderReturnValue.Enable)
