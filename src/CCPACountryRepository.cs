@@ -166,22 +166,22 @@ namespace MobileTechnician
                 // only guards the same case again.
                 string[] lines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (string s in lines)
+                foreach (string line in lines)
                 {
-                    if (string.IsNullOrEmpty(s))
+                    if (string.IsNullOrEmpty(line))
                     {
                         continue;
                     }
-                    string[] d = s.Split(Globals.TabChar);
+                    string[] fields = line.Split(Globals.TabChar);
 
-                    CCPACountryItem temp = new CCPACountryItem
+                    CCPACountryItem item = new CCPACountryItem
                     {
-                        CountryCode = d[0],
-                        State = d[1],
+                        CountryCode = fields[0],
+                        State = fields[1],
                     };
                     // Rows are saved one at a time without a transaction, so lines saved before a
                     // failure stay in the table.
-                    await SaveItem(temp);
+                    await SaveItem(item);
                 }
 
                 // The update flag is set and persisted only after every line has been saved; an

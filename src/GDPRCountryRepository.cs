@@ -173,22 +173,22 @@ namespace MobileTechnician
             {
                 string[] lines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (string s in lines)
+                foreach (string line in lines)
                 {
-                    if (string.IsNullOrEmpty(s))
+                    if (string.IsNullOrEmpty(line))
                     {
                         continue;
                     }
-                    string[] d = s.Split(Globals.TabChar);
+                    string[] fields = line.Split(Globals.TabChar);
 
-                    GDPRCountryItem temp = new GDPRCountryItem
+                    GDPRCountryItem item = new GDPRCountryItem
                     {
-                        CountryCode = d[0],
-                        State = d[1],
+                        CountryCode = fields[0],
+                        State = fields[1],
                     };
                     // Rows are saved one by one without a transaction, so rows saved before a
                     // failure remain.
-                    await SaveItem(temp);
+                    await SaveItem(item);
                 }
             }
             catch (Exception ex)

@@ -137,20 +137,20 @@ namespace MobileTechnician
             {
                 string[] lines = saveddata.Split(Globals.ReturnChar, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (string s in lines)
+                foreach (string line in lines)
                 {
-                    if (string.IsNullOrEmpty(s))
+                    if (string.IsNullOrEmpty(line))
                     {
                         continue;
                     }
-                    string[] d = s.Split(Globals.TabChar);
+                    string[] fields = line.Split(Globals.TabChar);
 
-                    GlobalUrlItem temp = new GlobalUrlItem
+                    GlobalUrlItem item = new GlobalUrlItem
                     {
-                        UrlName = d[0],
-                        Url = d[1],
+                        UrlName = fields[0],
+                        Url = fields[1],
                     };
-                    await SaveItem(temp);
+                    await SaveItem(item);
                 }
             }
             catch (Exception ex)
