@@ -70,9 +70,9 @@ namespace MobileTechnician
                 // The content base URL setting stands in for "https://", as in AwsUtility.S3Download.
                 if (ServerURL.StartsWith("https://")) { ServerURL = Globals.ContentBaseUrl + ServerURL.Substring("https://".Length); }
 
-                Boolean ret;
+                Boolean isWifi;
                 // The download is skipped when the phone is offline.
-                Boolean IsNetwork = DependencyService.Get<IGetNetworkInfo>().IsOnline(out ret);
+                Boolean IsNetwork = DependencyService.Get<IGetNetworkInfo>().IsOnline(out isWifi);
                 if(!IsNetwork) { return XMLLoaderReturnValue.NetworkOff; }
 
                 XmlReaderSettings readerSettings = new XmlReaderSettings();
@@ -85,15 +85,15 @@ namespace MobileTechnician
                     (FileSystem.Current.LocalStorage.Path, new System.Threading.CancellationToken());
 
                 // Awsからダウンロードして読み込む
-                Boolean ret2 = await AwsUtility.WebDownload(ServerURL, "Advertisement.xml", downloadFolder, String.Empty);
-                if (!ret2) { return XMLLoaderReturnValue.DownloadFiluar; }
+                Boolean downloaded = await AwsUtility.WebDownload(ServerURL, "Advertisement.xml", downloadFolder, String.Empty);
+                if (!downloaded) { return XMLLoaderReturnValue.DownloadFiluar; }
                 // Reads the copy that WebDownload just saved to local storage, not the server
                 // stream.
                 using (System.IO.Stream s = await (await downloadFolder.GetFileAsync("Advertisement.xml")).OpenAsync(PCLStorage.FileAccess.Read))
                 {
                     using (XmlReader reader = XmlReader.Create(s, readerSettings))
                     {
-                        Boolean flg = false;
+                        Boolean adComplete = false;
                         // Child elements are collected in document order into one record until an
                         // Enable element closes it.
                         AdXmlData addata = new AdXmlData();
@@ -143,15 +143,15 @@ namespace MobileTechnician
                                     case "Enable":
                                         // Enable marks the end of an ad, so it must come last in
                                         // each entry; fields after it go to the next ad.
-                                        if (reader.Read()) { addata.Enable = reader.Value; flg = true; }
+                                        if (reader.Read()) { addata.Enable = reader.Value; adComplete = true; }
                                         break;
                                 }
 
                                 // With no Enable element the last partial record is never added to
                                 // the list.
-                                if (flg)
+                                if (adComplete)
                                 {
-                                    flg = false;
+                                    adComplete = false;
                                     adList.Add(addata);         // リストに格納
                                     addata = new AdXmlData();   // 別ツアイテム読み込むため作り直す
                                 }
