@@ -69,15 +69,15 @@ namespace MobileTechnician
                 // the user sees.
                 buttonBugReport.Clicked += (s, e) =>
                 {
-                    String Str = "";
-                    Str += lblBuildVersion.Text + Globals.ReturnChar[0];
-                    Str += lblDeviceVersion.Text + Globals.ReturnChar[0];
-                    Str += lblManufacturerName.Text + Globals.ReturnChar[0];
-                    Str += lblModelName.Text + Globals.ReturnChar[0] + Globals.ReturnChar[0];
+                    String bugBody = "";
+                    bugBody += lblBuildVersion.Text + Globals.ReturnChar[0];
+                    bugBody += lblDeviceVersion.Text + Globals.ReturnChar[0];
+                    bugBody += lblManufacturerName.Text + Globals.ReturnChar[0];
+                    bugBody += lblModelName.Text + Globals.ReturnChar[0] + Globals.ReturnChar[0];
 
-                    Str += Resx.AppResources.Initialization_Failed + Globals.ReturnChar[0] + lblException.Text;
+                    bugBody += Resx.AppResources.Initialization_Failed + Globals.ReturnChar[0] + lblException.Text;
 
-                    DependencyService.Get<IClipBoardService>().Copy(Resx.AppResources.ExceptionInformation, Str);
+                    DependencyService.Get<IClipBoardService>().Copy(Resx.AppResources.ExceptionInformation, bugBody);
                 };
             }
             catch (System.Exception)
