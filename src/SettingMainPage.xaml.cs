@@ -1401,24 +1401,24 @@ namespace MobileTechnician
                 var appFolderPath = AwsUtility.GetLocalRootFolder();
                 var appRootFolder = await FileSystem.Current.GetFolderFromPathAsync(appFolderPath);
 
-                var folderNameList = await AwsUtility.GetS3FolderName(appRootFolder, "Common");
-                if (String.IsNullOrEmpty(folderNameList))
+                var folderName = await AwsUtility.GetS3FolderName(appRootFolder, "Common");
+                if (String.IsNullOrEmpty(folderName))
                 {
                     lblTestModeCommonFolderName.Text = "取得失敗";
                 }
                 else
                 {
-                    lblTestModeCommonFolderName.Text = "取得元フォルダ名：" + folderNameList;
+                    lblTestModeCommonFolderName.Text = "取得元フォルダ名：" + folderName;
                 }
 
-                folderNameList = await AwsUtility.GetS3FolderName(appRootFolder, Globals.RegionID);
-                if (string.IsNullOrEmpty(folderNameList))
+                folderName = await AwsUtility.GetS3FolderName(appRootFolder, Globals.RegionID);
+                if (string.IsNullOrEmpty(folderName))
                 {
                     lblTestModeRegionFolderName.Text = "取得失敗";
                 }
                 else
                 {
-                    lblTestModeRegionFolderName.Text = "取得元フォルダ名：" + Globals.RegionID + "/" + folderNameList;
+                    lblTestModeRegionFolderName.Text = "取得元フォルダ名：" + Globals.RegionID + "/" + folderName;
                 }
             }
             catch (System.Exception)
