@@ -38,12 +38,12 @@ namespace MobileTechnician
 			this.list.BackgroundColor = Color.FromHex ("#1450b3");
 			this.list.SeparatorColor = Color.White;
 			this.list.ItemTapped += (sender, e) => {
-                // The list stays disabled for 500 ms after a tap (see bwc) so a double tap cannot
-                // push two pages.
+                // The list stays disabled for 500 ms after a tap (see DelayListViewEnable) so a double
+                // tap cannot push two pages.
                 this.list.IsEnabled = false;
                 ((ListView)sender).SelectedItem = null;
 				PageMove((e.Item as CustomCellData).Tag);
-				bwc ();
+				DelayListViewEnable ();
 			};
             SetControlText ();
 		}
@@ -137,7 +137,7 @@ namespace MobileTechnician
                 if (!string.IsNullOrEmpty(result))
                 {
                     await DisplayAlert("", result, AppResources.OK);
-                    bwd();
+                    DelayBtnDoneEnable();
                     return;
                 }
                 Globals.TSEntry.ErrorType = ErrorTypeID.Unknown;
@@ -156,7 +156,7 @@ namespace MobileTechnician
             {
                 await this.Navigation.PushAsync(new TroubleshootSelectErrorTypePage());
             }
-		    bwd();
+		    DelayBtnDoneEnable();
         }
 		#endregion Event Handlers
     
@@ -213,13 +213,13 @@ namespace MobileTechnician
 			btnDone.Text = AppResources.Done;
 		}
 
-		private async void bwc()
+		private async void DelayListViewEnable()
 		{
 			await Task.Delay (500);
     		this.list.IsEnabled = true;
 		}
 
-		private async void bwd()
+		private async void DelayBtnDoneEnable()
 		{
 			await Task.Delay (500);
 			btnDone.IsEnabled = true;
