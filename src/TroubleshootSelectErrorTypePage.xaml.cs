@@ -60,7 +60,7 @@ namespace MobileTechnician
                 await Navigation.PushAsync(new TroubleshootSelectErrorCodePage());
                 // Runs after the push completes and is not awaited; the list comes back on half a
                 // second later.
-                cwh();
+                DelayListViewEnable();
             };
 
             SetControlText();
@@ -182,7 +182,7 @@ namespace MobileTechnician
             BindingContext = source;
         }
 
-        private async void cwh()
+        private async void DelayListViewEnable()
         {
             await Task.Delay(500);
             list.IsEnabled = true;
