@@ -203,8 +203,8 @@ namespace MobileTechnician
 		/// </summary>
 		async private void BtnDoneOnClicked(object sender, EventArgs args)
 		{
-			// Disabled to stop a double tap from pushing two pages. Delay enables it again 500 ms
-			// after the push completes.
+			// Disabled to stop a double tap from pushing two pages. DelayBtnDoneEnable enables it
+			// again 500 ms after the push completes.
 			btnDone.IsEnabled = false;
 
 			// Leaving forward to the next page skips the log write in OnDisappearing.
@@ -212,7 +212,7 @@ namespace MobileTechnician
 
 			await Navigation.PushAsync(new TroubleshootPdfSelectPage());
 
-			Delay();
+			DelayBtnDoneEnable();
 		}
 
 		/// <summary>
@@ -1258,7 +1258,7 @@ namespace MobileTechnician
 		}
 
 
-		async private void Delay()
+		async private void DelayBtnDoneEnable()
 		{
 			await Task.Delay(500);
 			btnDone.IsEnabled = true;
