@@ -48,7 +48,7 @@ namespace MobileTechnician
                 //反転の楯を取る
                 ((ListView)sender).SelectedItem = null;
 
-                var item = ((ItemTappedEventArgs)e).Item as CustomCellData;
+                var item = e.Item as CustomCellData;
                 var tsNo = item.Tag;
 
                 // Single-digit numbers are padded to two digits, e.g. "5" becomes "05", to match

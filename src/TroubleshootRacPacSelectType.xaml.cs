@@ -30,7 +30,7 @@ namespace MobileTechnician
 			{
 				list.IsEnabled = false;
 				((ListView)sender).SelectedItem = null;
-				// Tag holds the type id as text: ((int)type).ToString().
+				// Tag holds the type id as text: type.ToString().
 				Globals.TSEntry.InnerType = (e.Item as CustomCellData).Tag;
 				await Navigation.PopAsync();
 			};
@@ -50,7 +50,7 @@ namespace MobileTechnician
 				{
 					Image = ModelRacPacRepository.IndoorModelTypeImage[type],
 					Title = ModelRacPacRepository.GetIndoorModelTypeName(type),
-					Tag = ((int)type).ToString(),
+					Tag = type.ToString(),
 					TitleFontSize = Globals.LabelFontSizeMedium
 				});
 			}

@@ -1077,7 +1077,7 @@ namespace MobileTechnician
 						 new Rectangle(width, height, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize),
 						 AbsoluteLayoutFlags.PositionProportional);
 
-					_pickerImageLabels.Add((int)i, label);
+					_pickerImageLabels.Add(i, label);
 
 					/// Layout application
 					/// レイアウトに適用
@@ -1100,7 +1100,7 @@ namespace MobileTechnician
 					HorizontalOptions = LayoutOptions.FillAndExpand,
 					VerticalOptions = LayoutOptions.Center
 				};
-				_pickerLabels.Add((int)i, label);
+				_pickerLabels.Add(i, label);
 
 				/// Layout application
 				/// レイアウトに適用
@@ -1119,7 +1119,7 @@ namespace MobileTechnician
 					HeightRequest = _buttonImageHeight + 40
 				};
 				btn.Clicked += BtnPickerOnClicked;
-				_pickerUpButtons.Add((int)i, btn);
+				_pickerUpButtons.Add(i, btn);
 
 				/////////////////////////////////////
 				// Layout application
@@ -1138,7 +1138,7 @@ namespace MobileTechnician
 					HeightRequest = _buttonImageHeight + 40
 				};
 				btn.Clicked += BtnPickerOnClicked;
-				_pickerDownButtons.Add((int)i, btn);
+				_pickerDownButtons.Add(i, btn);
 
 				/// レイアウトに適用
 				grd1.Children.Add(btn, i, rowNum);
