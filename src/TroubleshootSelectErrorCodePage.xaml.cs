@@ -176,18 +176,16 @@ namespace MobileTechnician
 				if (Globals.TSEntry.ProductType == Globals.ProductType.ATW)
 				{
 					ErrorNameOtherRepository repo = new ErrorNameOtherRepository();
-					var ret = await repo
+					this._errorCodes = await repo
 										.GetErrorCodes(Globals.TSEntry.ErrorType, this.useLanguageCode)
 										.ConfigureAwait(continueOnCapturedContext: false);
-					this._errorCodes = ret;
 				}
 				else
 				{
 					ErrorNameRepository repo = new ErrorNameRepository();
-					var ret = await repo
+					this._errorCodes = await repo
 										.GetErrorCodes(this.useLanguageCode)
 										.ConfigureAwait(continueOnCapturedContext: false);
-					this._errorCodes = ret;
 				}
 
 				return true;
@@ -512,11 +510,9 @@ namespace MobileTechnician
 
 				// Retrieve all data for Ts.
 				TsRepository repo = new TsRepository();
-				var tsItems = await repo
+				_dbTsItems = await repo
 									.GetItemsToPicker(Globals.TSEntry.TSID, Globals.TSEntry.ErrorCodeType)
 									.ConfigureAwait(continueOnCapturedContext: false);
-
-				_dbTsItems = tsItems;
 
 				/////////////////////////////////////////////////////////////////
 				// Dynamic generation picker data
@@ -893,8 +889,7 @@ namespace MobileTechnician
 			double width = 0.5;
 			double height = 0.5;
 
-			var type = Globals.TSEntry.ErrorType;
-			switch (type)
+			switch (Globals.TSEntry.ErrorType)
 			{
 				case ErrorTypeID.IndoorUnitLEDRacPac:
 				case ErrorTypeID.IndoorUnitLEDVrf:

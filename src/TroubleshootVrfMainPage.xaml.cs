@@ -478,8 +478,7 @@ namespace MobileTechnician
                 // The category id is read back from the ClassId written by MakeCategoryLayout. For
                 // example, "stackCategory7" becomes 7. Changing the prefix or the ClassId format
                 // there breaks this parse.
-                var id = int.Parse(stackCategory.ClassId.Replace(StackCellIdentifier, ""));
-                Globals.TSEntry.VrfCategoryID = id;
+                Globals.TSEntry.VrfCategoryID = int.Parse(stackCategory.ClassId.Replace(StackCellIdentifier, ""));
 
                 await Navigation.PushAsync(new TroubleshootSelectErrorTypePage());
                 Func();
