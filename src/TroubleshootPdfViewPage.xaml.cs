@@ -169,7 +169,7 @@ namespace MobileTechnician
 	
 		void SetControlText()
 		{
-			((MenuItem)this.ToolbarItems.ElementAt (0)).Text = AppResources.Back;
+			this.ToolbarItems.ElementAt (0).Text = AppResources.Back;
 		}
 
 		/// <summary>
