@@ -1232,18 +1232,18 @@ namespace MobileTechnician
 				arrangedList.Sort();
 
 				List<string> sortedList = new List<string>();
-				string item2;
+				string unpaddedItem;
 				foreach (var item in arrangedList)
 				{
 					if (item == "   ")
 					{
-						item2 = "-";
+						unpaddedItem = "-";
 					}
 					else
 					{
-						item2 = item.TrimStart();
+						unpaddedItem = item.TrimStart();
 					}
-					sortedList.Add(item2);
+					sortedList.Add(unpaddedItem);
 				}
 				originalList = sortedList;
 			}

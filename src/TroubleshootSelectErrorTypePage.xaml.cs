@@ -35,13 +35,13 @@ namespace MobileTechnician
             lblTypeName2.FontSize = LabelFontSizeSmall;
             lblTypeName2.TextColor = Color.FromHex("#1450b3");
 
-            var height_d0 = 0.0;
-            var height_d1 = 0.0;
+            var width = 0.0;
+            var height = 0.0;
 
-            DependencyService.Get<IGetImageSize>().GetSize("ls_in_led.png", out height_d0, out height_d1);
+            DependencyService.Get<IGetImageSize>().GetSize("ls_in_led.png", out width, out height);
 
             // Row height follows the height of this image as reported by the platform service.
-            list.RowHeight = (int)height_d1;
+            list.RowHeight = (int)height;
 
             list.BackgroundColor = Color.FromHex("#1450b3");
             list.SeparatorColor = Color.White;
