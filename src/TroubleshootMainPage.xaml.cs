@@ -63,9 +63,9 @@ namespace MobileTechnician
                 list.IsEnabled = false;
                 ((ListView)sender).SelectedItem = null;
                 // Tag holds the ProductType enum value as text; SetControlText writes it.
-                var regionMenu = (Globals.ProductType)int.Parse((e.Item as CustomCellData).Tag);
-                Globals.TSEntry.ProductType = regionMenu;
-                PageMove(regionMenu);
+                var productType = (Globals.ProductType)int.Parse((e.Item as CustomCellData).Tag);
+                Globals.TSEntry.ProductType = productType;
+                PageMove(productType);
                 DelayListViewEnable();
             };
 
@@ -677,17 +677,17 @@ namespace MobileTechnician
                         if (await AwsUtility.WebDownload(versionUrl, "Version.txt", appRootFolder, string.Empty))
                         {
                             var versionFile = await appRootFolder.GetFileAsync("Version.txt");
-                            var website = await versionFile.ReadAllTextAsync();
-                            if (!string.IsNullOrEmpty(website))
+                            var versionText = await versionFile.ReadAllTextAsync();
+                            if (!string.IsNullOrEmpty(versionText))
                             {
-                                int wval;
+                                int publishedVersion;
                                 // The file must contain only an integer. Anything else, including
                                 // surrounding text, fails TryParse, and the check is skipped
                                 // without any message.
-                                if (int.TryParse(website, out wval))
+                                if (int.TryParse(versionText, out publishedVersion))
                                 {
                                     //バージョンが上がっているなら
-                                    if (buildVersion < wval)
+                                    if (buildVersion < publishedVersion)
                                     {
                                         var dialogMssage = AppResources.Apply_Versionup_Necessary + Globals.ReturnChar[0]
                                             + AppResources.Get_New_Version + "(" + AppResources.The_website_will_open + ")";
@@ -785,10 +785,10 @@ namespace MobileTechnician
                     if (_downloadInformation == true)
                     {
                         // 更新されたので、データベースから未読情報件数を確認し再設定
-                        var dd = new InformationRepository();
-                        var commonCount = await dd.GetUpdateItems(Globals.DeviceOsType, Globals.UseLanguageCode);
-                        var rdd = new RegionInformationRepository();
-                        var regionCount = await rdd.GetUpdateItems(Globals.DeviceOsType, Globals.UseLanguageCode);
+                        var dbInformationRepository = new InformationRepository();
+                        var commonCount = await dbInformationRepository.GetUpdateItems(Globals.DeviceOsType, Globals.UseLanguageCode);
+                        var dbRegionInformationRepository = new RegionInformationRepository();
+                        var regionCount = await dbRegionInformationRepository.GetUpdateItems(Globals.DeviceOsType, Globals.UseLanguageCode);
 
                         if ((commonCount + regionCount) != 0)
                         {
@@ -803,8 +803,8 @@ namespace MobileTechnician
                     if (_downloadGDPRCountry == true)
                     {
                         var user = UserEntity.ReadCurrentProperties();
-                        var ddd = new GDPRCountryRepository();
-                        var countryList = await ddd.GetItems(user.Country);
+                        var dbGDPRCountryRepository = new GDPRCountryRepository();
+                        var countryList = await dbGDPRCountryRepository.GetItems(user.Country);
                         if (countryList.Count != 0)
                         {
                             // 該当がすべての地域を含んでいるかどうか
@@ -971,11 +971,11 @@ namespace MobileTechnician
             {
                 if (countrycode.Length > 0)
                 {
-                    var ADUrl = new AdUrlRepository();
-                    var item = await ADUrl.GetItem(countrycode, state);
-                    if (item.Count > 0)
+                    var dbAdUrlRepository = new AdUrlRepository();
+                    var items = await dbAdUrlRepository.GetItem(countrycode, state);
+                    if (items.Count > 0)
                     {
-                        strRet = item[0].Url;
+                        strRet = items[0].Url;
                     }
                 }
             }
