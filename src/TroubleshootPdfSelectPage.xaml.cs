@@ -64,8 +64,8 @@ namespace MobileTechnician
                 {
                     // The "en" category name gives the area, e.g. "For Europe" becomes "Europe",
                     // which builds the alternative name Prefix_Europe_05.pdf.
-                    var vdRespo = new VrfCategoryRepository();
-                    List<VrfCategoryItem> dbVcItems = await vdRespo.GetItem(Globals.TSEntry.VrfCategoryID, "en");
+                    var vrfCategoryRepo = new VrfCategoryRepository();
+                    List<VrfCategoryItem> dbVcItems = await vrfCategoryRepo.GetItem(Globals.TSEntry.VrfCategoryID, "en");
                     // Exactly one row is required. Otherwise the tap is ignored without a message
                     // and the list is enabled again.
                     if (dbVcItems.Count() != 1)
@@ -76,14 +76,14 @@ namespace MobileTechnician
                     var areaName = dbVcItems[0].CategoryName.Replace("For ", "");
 
                     var modelVrfRepo = new ModelVrfRepository();
-                    var dbItems = await modelVrfRepo.GetItem(Globals.TSEntry.VrfID);
-                    if (dbItems.Count() != 1)
+                    var dbVrfItems = await modelVrfRepo.GetItem(Globals.TSEntry.VrfID);
+                    if (dbVrfItems.Count() != 1)
                     {
                         ((ListView)sender).IsEnabled = true;
                         return;
                     }
-                    var filePath = dbItems[0].PrefixName + "_" + tsNo + ".pdf";
-                    var altFilePath = dbItems[0].PrefixName + "_" + areaName + "_" + tsNo + ".pdf";     // Ver6.0の暫定対応
+                    var filePath = dbVrfItems[0].PrefixName + "_" + tsNo + ".pdf";
+                    var altFilePath = dbVrfItems[0].PrefixName + "_" + areaName + "_" + tsNo + ".pdf";     // Ver6.0の暫定対応
                     retMessage = await pvPage.CheckVrfPdfFile(filePath, altFilePath);
                     if (!string.IsNullOrEmpty(retMessage))
                     {
@@ -121,9 +121,9 @@ namespace MobileTechnician
 
                 // A new view page is created for display; pvPage was used only to check that the
                 // file exists.
-                var page1 = new TroubleshootPdfViewPage();
+                var viewPage = new TroubleshootPdfViewPage();
 
-                var subPage = new NavigationPage(page1)
+                var subPage = new NavigationPage(viewPage)
                 {
                     BarBackgroundColor = Color.Black,
                     BarTextColor = Color.White,
