@@ -257,8 +257,8 @@ namespace MobileTechnician
 				var rootFolder = await FileSystem.Current.GetFolderFromPathAsync (externalStarageFolder);
 				var modelDataFolder = await rootFolder.CreateFolderAsync ("ModelData", CreationCollisionOption.OpenIfExists);
 				var productFolder = await modelDataFolder.CreateFolderAsync (Globals.TSEntry.ProductType.ToString (), CreationCollisionOption.OpenIfExists);
-				var model = new ModelVrfRepository ();
-				var vrfs = await model.GetItem (Globals.TSEntry.VrfID);
+				var modelVrfRepository = new ModelVrfRepository ();
+				var vrfs = await modelVrfRepository.GetItem (Globals.TSEntry.VrfID);
 				// Zero or several matches for VrfID are both treated as missing; unlike the other
 				// paths, this one leaves the check date unchanged.
 				if (vrfs.Count () != 1) {
