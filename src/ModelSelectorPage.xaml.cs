@@ -122,7 +122,7 @@ namespace MobileTechnician
 
                 // The filter is a case-insensitive prefix match: both sides are upper-cased, so
                 // typing "ab" matches "ABC-1". An empty search box matches every model.
-                List<string> filteredModelItems = modelItems.Where(modelItems => modelItems.ToUpper().StartsWith(inputModel)).ToList();
+                List<string> filteredModelItems = modelItems.Where(model => model.ToUpper().StartsWith(inputModel)).ToList();
 
                 List<CustomCellData> items = new List<CustomCellData>();
                 int select = -1;
@@ -504,8 +504,8 @@ namespace MobileTechnician
                         }
                         if (string.IsNullOrEmpty(oldVrfModel) || oldVrfModel == "---")
                         {
-                            var voitem = new VrfOutdoorRepository();
-                            var vouItems = await voitem.GetItem(selectOuterModel);
+                            var vrfOutdoorRepository = new VrfOutdoorRepository();
+                            var vouItems = await vrfOutdoorRepository.GetItem(selectOuterModel);
                             // The outdoor, series and model lookups must each return exactly one
                             // row. With zero or several rows the tap does nothing, and no TSEntry
                             // field has been changed yet.
@@ -514,15 +514,15 @@ namespace MobileTechnician
                                 return;
                             }
                             var vrfID = vouItems[0].VrfID;
-                            var vrfseriesitem = new VrfSeriesRepository();
-                            var vsItems = await vrfseriesitem.GetItem(vrfID, useLanguageCode);
+                            var vrfSeriesRepository = new VrfSeriesRepository();
+                            var vsItems = await vrfSeriesRepository.GetItem(vrfID, useLanguageCode);
                             if (vsItems.Count != 1)
                             {
                                 return;
                             }
                             var vrfSeriesNAME = vsItems[0].SeriesName;
-                            var mvitem = new ModelVrfRepository();
-                            var mvItems = await mvitem.GetItem(vrfID);
+                            var modelVrfRepository = new ModelVrfRepository();
+                            var mvItems = await modelVrfRepository.GetItem(vrfID);
                             if (mvItems.Count != 1)
                             {
                                 return;
@@ -537,8 +537,8 @@ namespace MobileTechnician
                             // is used. For example "3,7" gives 3.
                             if (mvItems[0].VrfCategoryID.Contains(","))
                             {
-                                string[] vs = mvItems[0].VrfCategoryID.Split(',');
-                                Globals.TSEntry.VrfCategoryID = int.Parse(vs[0]);
+                                string[] categoryIds = mvItems[0].VrfCategoryID.Split(',');
+                                Globals.TSEntry.VrfCategoryID = int.Parse(categoryIds[0]);
                             }
                             else
                             {
@@ -553,11 +553,11 @@ namespace MobileTechnician
 
                             // The match needs both the outdoor name and the paired model name, so
                             // that the same row that filled oldModelDictionary is found.
-                            var it = oldModelItems.Find((ModelRacPacItem m) =>
+                            var oldModelItem = oldModelItems.Find((ModelRacPacItem m) =>
                                 m.OutdoorModelName.Equals(Globals.TSEntry.OuterModel) &&
                                 m.ModelName.Equals(oldVrfModel));
 
-                            var tsId = it.TSID;
+                            var tsId = oldModelItem.TSID;
                             if (string.IsNullOrEmpty(tsId) || tsId == "---")
                             {
                                 await DisplayAlert("", "no oldTsids", AppResources.OK);
@@ -565,9 +565,9 @@ namespace MobileTechnician
                             }
 
                             Globals.TSEntry.TSID = tsId;
-                            string iFile = Globals.TSEntry.TSID + ".pdf";
-                            var pdf = new TroubleshootPdfViewPage();
-                            string msg = await pdf.CheckPdfFile(iFile);
+                            string pdfFileName = Globals.TSEntry.TSID + ".pdf";
+                            var pdfViewPage = new TroubleshootPdfViewPage();
+                            string msg = await pdfViewPage.CheckPdfFile(pdfFileName);
                             if (!string.IsNullOrEmpty(msg))
                             {
                                 await DisplayAlert("", msg, AppResources.OK);
@@ -614,9 +614,9 @@ namespace MobileTechnician
                     }
 
                     Globals.TSEntry.TSID = tsIds[0].TSID;
-                    string iFile = Globals.TSEntry.TSID + ".pdf";
-                    var pdf = new TroubleshootPdfViewPage();
-                    string msg = await pdf.CheckPdfFile(iFile);
+                    string pdfFileName = Globals.TSEntry.TSID + ".pdf";
+                    var pdfViewPage = new TroubleshootPdfViewPage();
+                    string msg = await pdfViewPage.CheckPdfFile(pdfFileName);
                     if (!string.IsNullOrEmpty(msg))
                     {
                         await DisplayAlert("", msg, AppResources.OK);
@@ -639,8 +639,8 @@ namespace MobileTechnician
                 case PageId.WirelessLan:
                 {
                     var wirelessLanModel = ((CustomCellData)args.Item).Tag;
-                    var wlitem = new ModelWirelessLanRepository();
-                    var items = await wlitem.GetItem(wirelessLanModel);
+                    var modelWirelessLanRepository = new ModelWirelessLanRepository();
+                    var items = await modelWirelessLanRepository.GetItem(wirelessLanModel);
                     if (items.Count != 1)
                     {
                         return;
