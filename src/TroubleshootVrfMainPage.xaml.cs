@@ -238,11 +238,11 @@ namespace MobileTechnician
                 // finishes, so repeated taps cannot push the page more than once.
                 buttonBackgroundOuterSearch.IsEnabled = false;
                 await Navigation.PushAsync(new ModelSelectorPage(ModelSelectorPage.PageId.VrfOutdoor, ""));
-                // Func is started without being awaited, so the handler returns right after the
-                // push and the delay runs on its own.
-                Func();
+                // DelayButtonEnable is started without being awaited, so the handler returns right
+                // after the push and the delay runs on its own.
+                DelayButtonEnable();
 
-                async void Func()
+                async void DelayButtonEnable()
                 {
                     await System.Threading.Tasks.Task.Delay(500);
                     buttonBackgroundOuterSearch.IsEnabled = true;
@@ -307,9 +307,9 @@ namespace MobileTechnician
                 Globals.TSEntry.OuterModel = "---";
 
                 await Navigation.PushAsync(new ModelSelectorPage(ModelSelectorPage.PageId.OldVrfOutdoor, ""));
-                Func();
+                DelayButtonEnable();
 
-                async void Func()
+                async void DelayButtonEnable()
                 {
                     await System.Threading.Tasks.Task.Delay(500);
                     buttonBackgroundOuterSearch.IsEnabled = true;
@@ -481,9 +481,9 @@ namespace MobileTechnician
                 Globals.TSEntry.VrfCategoryID = int.Parse(stackCategory.ClassId.Replace(StackCellIdentifier, ""));
 
                 await Navigation.PushAsync(new TroubleshootSelectErrorTypePage());
-                Func();
+                DelayButtonEnable();
 
-                async void Func()
+                async void DelayButtonEnable()
                 {
                     await System.Threading.Tasks.Task.Delay(500);
                     buttonBackgroundSeries.IsEnabled = true;
