@@ -164,8 +164,7 @@ namespace MobileTechnician
         {
             try
             {
-                var tem = (await GetItems()).OrderBy(m => (int)m.ModelType).ToList();
-                return tem.GroupBy(x => (int)x.ModelType).Select(m => m.Key).ToList();
+                return (await GetItems()).OrderBy(m => (int)m.ModelType).ToList().GroupBy(x => (int)x.ModelType).Select(m => m.Key).ToList();
             }
             catch (Exception ex)
             {
@@ -195,8 +194,7 @@ namespace MobileTechnician
         {
             try
             {
-                var tem = (await GetItems()).OrderBy(m => m.OutdoorModelName).ToList();
-                return tem.GroupBy(x => x.OutdoorModelName).Select(m => m.Key).ToList();
+                return (await GetItems()).OrderBy(m => m.OutdoorModelName).ToList().GroupBy(x => x.OutdoorModelName).Select(m => m.Key).ToList();
             }
             catch (Exception ex)
             {
